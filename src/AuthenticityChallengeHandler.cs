@@ -6,15 +6,10 @@ namespace IBM.Fenmeto
 {
 	using AuthWinRT;
 	using Newtonsoft.Json.Linq;
-	using Client;
-	using IO.HTTP.Response;
-	using Util;
 	using Windows.Security.ExchangeActiveSyncProvisioning;
 	using Windows.Security.Cryptography.Core;
 	using Windows.Security.Cryptography;
 	using Windows.System.Profile;
-	using Windows.UI;
-	using Windows.Security.Credentials;
 	using Windows.ApplicationModel;
 	using Windows.ApplicationModel.Core;
 

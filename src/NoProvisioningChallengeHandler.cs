@@ -6,10 +6,6 @@ using Windows.Storage;
 namespace IBM.Fenmeto
 {
 	using Newtonsoft.Json.Linq;
-	using Client;
-	using IO.HTTP.Exception;
-	using IO.HTTP.Response;
-	using Util;
 
 	public class NoProvisioningChallengeHandler : BaseDeviceAuthChallengeHandler
 	{

@@ -11,7 +11,6 @@ namespace IBM.Fenmeto
     using Windows.Storage;
     using Windows.Storage.Streams;
     using Windows.UI.Popups;
-    using Windows.UI.WebUI;
 
     ///
     /// <summary>

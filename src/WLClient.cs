@@ -7,7 +7,6 @@ using Windows.UI.Xaml;
 using System.Net;
 using System.Net.Http;
 using Windows.UI.Core;
-using Windows.UI.Xaml.Controls;
 using Windows.ApplicationModel.Core;
 using Windows.UI.Popups;
 

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using Windows.ApplicationModel.Resources;
-using Windows.Globalization;
 using Windows.Storage;
 using Windows.System.UserProfile;
 using Windows.UI.Notifications;

@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using Windows.Security.ExchangeActiveSyncProvisioning;
 using IBM.Fenmeto;
-using Windows.UI.Xaml.Controls;
 using Windows.Storage;
 using Windows.System.Profile;
 

@@ -3,7 +3,6 @@ using System.Globalization;
 using System.Linq;
 using Windows.ApplicationModel.Resources;
 using Windows.ApplicationModel.Resources.Core;
-using Windows.Globalization;
 using Windows.System.UserProfile;
 
 namespace IBM.Fenmeto

@@ -260,7 +260,7 @@ namespace IBM.Fenmeto
             {
                 HttpWebResponse response = null;
 
-                response = (HttpWebResponse)(await postRequest.GetResponseAsync());
+                response = (HttpWebResponse)postRequest.EndGetResponse(asyncResult);
                 processSuccessResponse(response);                
 
             }
@@ -336,7 +336,7 @@ namespace IBM.Fenmeto
             // other body is read as plain text.
             if ((response.Headers["CONTENT_ENCODING"] != null) && (response.Headers["CONTENT_ENCODING"].ToLower().Contains(WLConsts.WL_GZIP_HDR)))
             {
-                s = new SharpCompress.Compressor.Deflate.GZipStream(s, SharpCompress.Compressor.CompressionMode.Decompress);
+                s = new SharpCompress.Compressors.Deflate.GZipStream(s, SharpCompress.Compressors.CompressionMode.Decompress);
 
             }
 
@@ -1008,7 +1008,7 @@ namespace IBM.Fenmeto
                 Boolean win8 = !WLUtils.isWindowsPhone();
                 if (win8)
                 {
-                    response = (HttpWebResponse)(await postRequest.GetResponseAsync());
+                    response = (HttpWebResponse)(postRequest.EndGetResponse(asyncResult));
                 }
                 else
                 {

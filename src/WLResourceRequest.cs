@@ -7,8 +7,6 @@ using System.Net.Http.Headers;
 namespace IBM.Fenmeto
 {
 	using Newtonsoft.Json.Linq;
-	using IO.HTTP.Response;
-	using Util;
 	// Developers need to create an instance of WLResourceRequest to invoke the WebSphere Foundation http adapter.
 	// After an instance of WLResourceRequest is created, developers can invoke the "send" method on the instance.
 	// The query parameters in the URL will be saved to the instance variable queryParameters.

@@ -10,8 +10,6 @@ using Windows.System.UserProfile;
 namespace IBM.Fenmeto
 {
 	using Newtonsoft.Json.Linq;
-	using IO.HTTP.Response;
-	using Util;
 	/// <summary>
 	/// Sends requests through HttpClient, e.g. WLResourceRequest.
 	/// </summary>

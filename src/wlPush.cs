@@ -7,7 +7,6 @@ namespace IBM.Fenmeto
     using System.Collections.Generic;
     using System.Linq;
     using System.Runtime.CompilerServices;
-    using System.Runtime.InteropServices.WindowsRuntime;
     using System.Text;
     using Windows.Data.Xml.Dom;
     using Windows.Foundation;
