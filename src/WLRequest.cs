@@ -332,9 +332,9 @@ namespace IBM.Fenmeto
             bool isChallengeStarted = false;
 
             Stream s = response.GetResponseStream();
-            // The gzip wrapper is added only when the CONTENT_ENCODING header names gzip. Any
+            // The gzip wrapper is added only when the Content-Encoding header names gzip. Any
             // other body is read as plain text.
-            if ((response.Headers["CONTENT_ENCODING"] != null) && (response.Headers["CONTENT_ENCODING"].ToLower().Contains(WLConsts.WL_GZIP_HDR)))
+            if ((response.Headers[WLConsts.CONTENT_ENCODING] != null) && (response.Headers[WLConsts.CONTENT_ENCODING].ToLower().Contains(WLConsts.WL_GZIP_HDR)))
             {
                 s = new SharpCompress.Compressors.Deflate.GZipStream(s, SharpCompress.Compressors.CompressionMode.Decompress);
 
