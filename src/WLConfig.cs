@@ -316,11 +316,8 @@ namespace IBM.Fenmeto
         {
             try
             {
-                //Check if the prefName key exists.
-                if (!localSettings.Values.ContainsKey(prefName))
-                {
-                    localSettings.Values.Add(prefName, prefValue);
-                }
+                // Replaces the stored value; a null value removes the key.
+                localSettings.Values[prefName] = prefValue;
             }
             catch (KeyNotFoundException)
             {

@@ -964,7 +964,11 @@ namespace IBM.Fenmeto
             // thisResult is set only after BeginGetRequestStream returns. If the callback runs
             // synchronously first, the comparison in customRequestCallback fails and the stream is
             // not ended there.
-            thisResult = postRequest.BeginGetRequestStream(new AsyncCallback(customRequestCallback), postRequest);
+            // A GET has no request stream, so its response is asked for at once.
+            if (postRequest.Method == WLConsts.GET)
+                postRequest.BeginGetResponse(new AsyncCallback(customResponseCallback), postRequest);
+            else
+                thisResult = postRequest.BeginGetRequestStream(new AsyncCallback(customRequestCallback), postRequest);
         
 
         }

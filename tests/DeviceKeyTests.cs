@@ -9,8 +9,14 @@ using Xunit;
 
 namespace Security.Tests
 {
-    public class DeviceKeyTests
+    public class DeviceKeyTests : IDisposable
     {
+        /// <summary>New keys leave the registered client unable to sign: the app registers again.</summary>
+        public void Dispose()
+        {
+            WLAuthorizationManager.getInstance().clearRegistration();
+        }
+
         private static byte[] b64u(string part)
         {
             return Convert.FromBase64String(part.Replace('-', '+').Replace('_', '/'));

@@ -5,6 +5,7 @@ using System.Threading.Tasks;
 using IBM.Fenmeto;
 using StubServer;
 using Windows.Storage;
+using Xunit;
 
 namespace Security.Tests
 {
@@ -50,12 +51,14 @@ namespace Security.Tests
 
         public bool Answered { get { return answer.Task.IsCompleted; } }
 
-        /// <summary>Connects and waits for the answer.</summary>
+        /// <summary>Connects and waits for the answer, and for the connect to end (its listener hears first).</summary>
         public static WLResponse Connect()
         {
             var listener = new Listener();
             WLClient.getInstance().connect(listener);
-            return listener.Wait();
+            WLResponse response = listener.Wait();
+            Assert.True(Security.Tests.Wait.Until(() => !WLClient.getInstance().connectInProgress));
+            return response;
         }
     }
 
