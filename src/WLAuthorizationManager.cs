@@ -320,6 +320,11 @@ namespace IBM.Fenmeto
 
         public void obtainAuthorizationHeader(string scope, WLResponseListener listener)
         {
+            // A null scope is asked for as the empty scope.
+            if (scope == null)
+            {
+                scope = "";
+            }
             // Only one authorization flow runs at a time; any other caller is queued by scope
             // until the running flow releases it.
             if (this.authorizationInProgress)
@@ -414,24 +419,14 @@ namespace IBM.Fenmeto
         {
             // GetHashCode on HttpStatusCode gives its numeric value, for example 401.
             int status = response.StatusCode.GetHashCode();
-            if (status == 401 || status == 403)
+            string authenticationHeader = response.Headers[WWW_AUTHENTICATE_HEADER];
+            // Without a WWW-Authenticate header no authorization is asked for; otherwise its value
+            // is checked as the (status, header) overload does.
+            if (authenticationHeader == null)
             {
-                WebHeaderCollection headers = response.Headers;
-                string authenticationHeader = headers[WWW_AUTHENTICATE_HEADER];
-                // A missing WWW-Authenticate header gives null here, so Length throws instead of
-                // returning false.
-                if (authenticationHeader.Length == 0)
-                {
-                    return false;
-                }
-                // The check looks for headers literally named "Bearer" and the realm text, not for
-                // their values inside WWW-Authenticate.
-                if (headers[BEARER] != null && headers[REALM_IMF_AUTHENTICATION] != null)
-                {
-                    return true;
-                }
+                return false;
             }
-            return false;
+            return isAuthorizationRequired(status, authenticationHeader);
         }
 
         private string getAuthenticationHeaders(HttpWebResponse response)
@@ -700,8 +695,7 @@ namespace IBM.Fenmeto
             else
             {
                 // Replaces the failure with one that carries error_description from the Location
-                // query when present. The rebuilt response is kept in the parameter only and is
-                // not passed on.
+                // query when present, and fails the listeners queued for the scope.
                 if (response.getHeaderValue(LOCATION) != null)
                 {
                     Dictionary<string, string> parameters = GetParams(response.getHeaderValue(LOCATION));
@@ -713,7 +707,7 @@ namespace IBM.Fenmeto
                     }
                     response = new WLFailResponse(WLErrorCode.AUTHORIZATION_FAILURE, errDesc, null);
                 }
-
+                releaseAuthorizationQueueOnFailure(scope, response);
             }
 
         }

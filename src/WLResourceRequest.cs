@@ -90,7 +90,7 @@ namespace IBM.Fenmeto
 		{
 			// Save the query parameters to the queryParameters variable, send only the rest  
 			// of the URL to the request constructor.
-			this.url = extractQueryParamsFromUrl(url);
+			this.urlStr = extractQueryParamsFromUrl(url).ToString();
 
 			// Make the URL absolute if it is relative
 			makeAbsoluteUrl();
@@ -160,11 +160,11 @@ namespace IBM.Fenmeto
 				String[] queryParams = pathAndQuery[1].Split('&');
 				foreach (String keyValue in queryParams)
 				{
-					queryParameters.Add(keyValue.Split('=')[0], keyValue.Split('=')[0]);
+					queryParameters.Add(keyValue.Split('=')[0], keyValue.Split('=')[1]);
 				}
 			}
 
-			return new Uri(urlFromPath); // return a URL without query parameters
+			return new Uri(url.GetLeftPart(UriPartial.Path)); // return a URL without query parameters
 		}
 
 		// Extract query parameters from the URL string and return a URL string without query parameters
@@ -483,8 +483,7 @@ namespace IBM.Fenmeto
 		/// <param name="listener" Callback to receive the onSuccess/onFailure response. </param>
 		public void send(JObject json, WLResponseListener listener)
 		{
-			setContentType(JSON_CONTENT_TYPE);
-			send(json.ToString(), listener);
+			send(json, new WLResourceRequestSender.WLResponseListenerWrapper(listener));
 		}
 
 		/// <summary>
@@ -495,7 +494,7 @@ namespace IBM.Fenmeto
 		public void send(JObject json, WLHttpResponseListener listener)
 		{
 			setContentType(JSON_CONTENT_TYPE);
-			send(json.ToString(), listener);
+			sendRequest(json.ToString(), listener);
 		}
 
 		/// <summary>
@@ -505,7 +504,7 @@ namespace IBM.Fenmeto
 		/// <param name="listener" Callback to receive the onSuccess/onFailure response. </param>
 		public void send(byte[] data, WLResponseListener listener)
 		{
-			sendRequest(data.ToString(), new WLResourceRequestSender.WLResponseListenerWrapper(listener));
+			sendRequest(data, new WLResourceRequestSender.WLResponseListenerWrapper(listener));
 		}
 
 		/// <summary>
@@ -515,7 +514,7 @@ namespace IBM.Fenmeto
 		/// <param name="listener" Callback to receive the onSuccess/onFailure response. </param>
 		public void send(byte[] data, WLHttpResponseListener listener)
 		{
-			sendRequest(data.ToString(), listener);
+			sendRequest(data, listener);
 		}
 
 		#endregion
@@ -525,11 +524,16 @@ namespace IBM.Fenmeto
 		/// </summary>
 		private void sendRequest(String body, WLHttpResponseListener listener)
 		{
+			sendRequest(System.Text.Encoding.UTF8.GetBytes(body), listener);
+		}
+
+		/// <summary>
+		/// Sends the bytes of the body with the content type that the send overload set.
+		/// </summary>
+		private void sendRequest(byte[] body, WLHttpResponseListener listener)
+		{
 			// Parse the query parameters map and add them to the URL
 			parseQueryParams();
-
-			// Set the content type of the request
-			setContentType(STRING_CONTENT_TYPE);
 
 			// The attempt count starts at 1. The sender allows authorization retries while the
 			// count is below its maximum.

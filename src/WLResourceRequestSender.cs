@@ -31,7 +31,7 @@ namespace IBM.Fenmeto
 		/// <summary>
 		/// HTTP wrapper for instance requests to the Fenmeto Server.
 		/// </summary>
-		public async void sendRequest(HttpClient request, HttpClientHandler handler, Uri url, String method, String contentType, WLHttpResponseListener listener, String requestBody, int attempt)
+		public async void sendRequest(HttpClient request, HttpClientHandler handler, Uri url, String method, String contentType, WLHttpResponseListener listener, byte[] requestBody, int attempt)
 		{
 			HttpResponseMessage response;
 			String responseBody = "";
@@ -58,16 +58,17 @@ namespace IBM.Fenmeto
 			
 			try
 			{
-				// GET sends no body. Every other method wraps the body in StringContent with the
-				// stored media type.
+				// GET sends no body. Every other method sends the body's bytes with the stored
+				// media type, if there is one.
 				if (method.ToString().ToUpper().Equals("GET"))
 				{
 					response = await request.GetAsync(url);
 				}
 				else
 				{
-					var postContent = new StringContent(requestBody);
-					postContent.Headers.ContentType = System.Net.Http.Headers.MediaTypeHeaderValue.Parse(contentType);
+					var postContent = new ByteArrayContent(requestBody);
+					if (!String.IsNullOrEmpty(contentType))
+						postContent.Headers.ContentType = System.Net.Http.Headers.MediaTypeHeaderValue.Parse(contentType);
 					HttpRequestMessage requestMessage = new HttpRequestMessage(new HttpMethod(method), url);
 					// This stops the client from waiting for a 100-Continue reply before sending
 					// the body.
@@ -150,12 +151,12 @@ namespace IBM.Fenmeto
 			private Uri uri;
 			private WLHttpResponseListener listener;
 			private int attempt;
-			private String requestBody;
+			private byte[] requestBody;
 			private String method;
 			private String contentType;
 			private HttpClientHandler handler;
 
-			public ObtainAuthorizationHeaderListener1(Uri uri, HttpClientHandler handler, String method, String contentType, WLHttpResponseListener listener, String requestBody, int attempt)
+			public ObtainAuthorizationHeaderListener1(Uri uri, HttpClientHandler handler, String method, String contentType, WLHttpResponseListener listener, byte[] requestBody, int attempt)
 			{
 				this.uri = uri;
 				this.listener = listener;

@@ -12,25 +12,41 @@ namespace Security.Tests
     /// <summary>The server stand-in for the whole run, on the port that tests/wlclient.properties names.</summary>
     public static class TestServer
     {
-        private static readonly Lazy<Server> server = new Lazy<Server>(() =>
+        private static Server server;
+
+        private static Server current
         {
-            // Each run starts as a newly installed app.
-            ApplicationData.Current.LocalSettings.Values.Clear();
-            var started = new Server(new ServerOptions { Port = 10181, AppId = "SecurityTests", PackageFamilyName = Windows.ApplicationModel.Package.Current.Id.FamilyName });
-            started.Start();
-            return started;
-        });
+            get
+            {
+                if (server == null)
+                {
+                    // Each run starts as a newly installed app.
+                    ApplicationData.Current.LocalSettings.Values.Clear();
+                    Restart();
+                }
+                return server;
+            }
+        }
+
+        /// <summary>A new server in place of the old one: it knows no client, session or token.</summary>
+        public static Server Restart()
+        {
+            server?.Stop();
+            server = new Server(new ServerOptions { Port = 10181, AppId = "SecurityTests", PackageFamilyName = Windows.ApplicationModel.Package.Current.Id.FamilyName });
+            server.Start();
+            return Reset();
+        }
 
         /// <summary>The server with every realm and login switched off, as a test begins.</summary>
         public static Server Reset()
         {
-            ServerOptions options = server.Value.Options;
+            ServerOptions options = current.Options;
             options.Authenticity = options.Provisioning = false;
             options.Notice = options.Denial = options.DownloadLink = null;
             options.Users.Clear();
             options.Users["alice"] = "secret";
             options.Scopes.Clear();
-            return server.Value;
+            return current;
         }
     }
 
