@@ -58,22 +58,11 @@ namespace Windows.Security.Cryptography
 {
     public enum BinaryStringEncoding
     {
-        Utf8,
-        Utf16LE,
-        Utf16BE
+        Utf8
     }
 
     public static class CryptographicBuffer
     {
-        private static Encoding encodingOf(BinaryStringEncoding encoding)
-        {
-            switch (encoding)
-            {
-                case BinaryStringEncoding.Utf16LE: return Encoding.Unicode;
-                case BinaryStringEncoding.Utf16BE: return Encoding.BigEndianUnicode;
-                default: return Encoding.UTF8;
-            }
-        }
 
         public static IBuffer DecodeFromBase64String(string value)
         {
@@ -87,12 +76,12 @@ namespace Windows.Security.Cryptography
 
         public static string ConvertBinaryToString(BinaryStringEncoding encoding, IBuffer buffer)
         {
-            return encodingOf(encoding).GetString(((Storage.Streams.Buffer)buffer).data);
+            return Encoding.UTF8.GetString(((Storage.Streams.Buffer)buffer).data);
         }
 
         public static IBuffer ConvertStringToBinary(string value, BinaryStringEncoding encoding)
         {
-            return new Storage.Streams.Buffer(encodingOf(encoding).GetBytes(value));
+            return new Storage.Streams.Buffer(Encoding.UTF8.GetBytes(value));
         }
 
         public static void CopyToByteArray(IBuffer buffer, out byte[] value)

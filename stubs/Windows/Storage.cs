@@ -157,9 +157,7 @@ namespace Windows.Storage.Streams
 {
     public enum UnicodeEncoding
     {
-        Utf8,
-        Utf16LE,
-        Utf16BE
+        Utf8
     }
 
     public interface IBuffer

@@ -12,10 +12,7 @@ namespace Windows.UI.Core
 {
     public enum CoreDispatcherPriority
     {
-        Idle = -2,
-        Low = -1,
-        Normal = 0,
-        High = 1
+        Normal = 0
     }
 
     public delegate void DispatchedHandler();
@@ -74,8 +71,6 @@ namespace Windows.UI.Xaml
         public TimeSpan Interval { get; set; }
 
         public event EventHandler<object> Tick;
-
-        public bool IsEnabled { get { return timer != null; } }
 
         public void Start()
         {
