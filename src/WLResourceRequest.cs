@@ -164,7 +164,7 @@ namespace IBM.Fenmeto
 				}
 			}
 
-			return new Uri(url.GetLeftPart(UriPartial.Path)); // return a URL without query parameters
+			return new Uri(url, urlFromPath); // return a URL without query parameters
 		}
 
 		// Extract query parameters from the URL string and return a URL string without query parameters
