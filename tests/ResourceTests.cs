@@ -39,6 +39,16 @@ namespace Security.Tests
             return response.getResponseJSON();
         }
 
+        /// <summary>Obtains a token for the scope and gives the token answer.</summary>
+        private static WLResponse obtain(string scope)
+        {
+            var listener = new Listener();
+            WLAuthorizationManager.getInstance().obtainAuthorizationHeader(scope, listener);
+            WLResponse response = listener.Wait();
+            Assert.IsNotType<WLFailResponse>(response);
+            return response;
+        }
+
         private static Server serverGranting(params string[] scopes)
         {
             Server server = TestServer.Reset();
@@ -103,9 +113,7 @@ namespace Security.Tests
             refused.send(listener);
             Assert.IsType<WLFailResponse>(listener.Wait());
 
-            var empty = new Listener();
-            WLAuthorizationManager.getInstance().obtainAuthorizationHeader(null, empty);
-            Assert.IsNotType<WLFailResponse>(empty.Wait());
+            obtain(null);
         }
 
         [Fact]
@@ -118,10 +126,8 @@ namespace Security.Tests
             WLClient.getInstance().invokeProcedure(new WLProcedureInvocationData("Bank", "getBalance"), login, null);
             login.Wait();
 
-            var listener = new Listener();
+            obtain("accounts");
             WLAuthorizationManager manager = WLAuthorizationManager.getInstance();
-            manager.obtainAuthorizationHeader("accounts", listener);
-            Assert.IsNotType<WLFailResponse>(listener.Wait());
 
             Assert.Equal("alice", (string)manager.getUserIdentity()["id"]);
             Assert.Equal(new Windows.Security.ExchangeActiveSyncProvisioning.EasClientDeviceInformation().Id.ToString(), (string)manager.getDeviceIdentity()["id"]);
@@ -133,9 +139,7 @@ namespace Security.Tests
         {
             serverGranting("accounts");
             WLAuthorizationManager manager = WLAuthorizationManager.getInstance();
-            var listener = new Listener();
-            manager.obtainAuthorizationHeader("accounts", listener);
-            string accessToken = (string)listener.Wait().getResponseJSON()["access_token"];
+            string accessToken = (string)obtain("accounts").getResponseJSON()["access_token"];
             var stored = ApplicationData.Current.LocalSettings.Values;
             Assert.Equal(accessToken, stored["com.fenmeto.oauth.accesstoken"]);
 
@@ -167,9 +171,7 @@ namespace Security.Tests
         {
             serverGranting("accounts");
             WLAuthorizationManager manager = WLAuthorizationManager.getInstance();
-            var registered = new Listener();
-            manager.obtainAuthorizationHeader("accounts", registered);
-            registered.Wait();
+            obtain("accounts");
 
             var authorize = WebRequest.CreateHttp(ROOT + "/authorization/v1/authorization?response_type=code&client_id=" + manager.getClientId()
                 + "&redirect_uri=http://mfpredirecturi&scope=accounts");
@@ -204,9 +206,7 @@ namespace Security.Tests
             Assert.True(manager.isAuthorizationRequired(401, challenge.Headers["WWW-Authenticate"]));
             Assert.Equal("orders", manager.getAuthorizationScope(challenge));
 
-            var listener = new Listener();
-            manager.obtainAuthorizationHeader(manager.getAuthorizationScope(challenge), listener);
-            listener.Wait();
+            obtain(manager.getAuthorizationScope(challenge));
             var request = WebRequest.CreateHttp(ROOT + "/adapters/orders/list");
             manager.addCachedAuthorizationHeader(request);
             using var response = (HttpWebResponse)request.GetResponse();
