@@ -411,6 +411,7 @@ namespace IBM.Fenmeto
             string authHeader = getCachedAuthorizationHeader();
             if (!authHeader.Equals(""))
             {
+                request.DefaultRequestHeaders.Remove(AUTHORIZATION_HEADER);
                 request.DefaultRequestHeaders.TryAddWithoutValidation(AUTHORIZATION_HEADER, authHeader);
             }
         }
@@ -536,7 +537,7 @@ namespace IBM.Fenmeto
         {
             // Every registration listener is queued in the shared static list, and each
             // registration response completes all queued listeners, not only its own.
-            registrationQueue.Add(listener);
+            lock (registrationQueue) registrationQueue.Add(listener);
             invokeRegistrationRequest(listener);
         }
 
@@ -1178,12 +1179,19 @@ namespace IBM.Fenmeto
             {
                 // Clears registration and fails every queued authorization before failing the
                 // registration listeners.
+                // The queue is taken under its lock, so a listener that asks for a registration
+                // again while these fail is queued for its own answer.
                 mgr_Parent.onRegistrationFailure(response);
-                foreach (WLResponseListener listener in registrationQueue)
+                List<WLResponseListener> queued;
+                lock (registrationQueue)
+                {
+                    queued = new List<WLResponseListener>(registrationQueue);
+                    registrationQueue.Clear();
+                }
+                foreach (WLResponseListener listener in queued)
                 {
                     listener.onFailure(response);
                 }
-                registrationQueue.Clear();
             }
         }
 

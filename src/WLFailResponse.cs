@@ -32,6 +32,12 @@ namespace IBM.Fenmeto
         {
             // Reads the error from fields the copy constructor already parsed.
             parseErrorFromResponse();
+            // A failure keeps its own code and message, which its text may not hold.
+            if (wlResponse is WLFailResponse failure)
+            {
+                this.errorCode = failure.errorCode;
+                this.errorMsg = failure.errorMsg;
+            }
         }
 
         #region Constructors

@@ -300,9 +300,14 @@ namespace IBM.Fenmeto
         {
             bool isChallengeStarted = false;
 
-            // A WebException with no response, such as a DNS or connection failure, gives a null
-            // here and throws inside the callback.
+            // A WebException with no response, such as a DNS or connection failure, has no status
+            // to read: the host did not answer.
             HttpWebResponse failureResponse = (HttpWebResponse)ex.Response;
+            if (failureResponse == null)
+            {
+                this.requestListener.onFailure(new WLFailResponse(WLErrorCode.UNRESPONSIVE_HOST, ex.Message, requestOptions));
+                return;
+            }
 
             // check if the response contains a challenge
             if (failureResponse.StatusCode.Equals(HttpStatusCode.Unauthorized) || failureResponse.StatusCode.Equals(HttpStatusCode.Forbidden))
@@ -1028,9 +1033,14 @@ namespace IBM.Fenmeto
             catch (WebException e)
             {
 
-                // As in processExceptionResponse, a WebException without a response leaves this
-                // null.
+                // As in processExceptionResponse, a WebException without a response means the
+                // host did not answer.
                 HttpWebResponse errorResponse = (HttpWebResponse)e.Response;
+                if (errorResponse == null)
+                {
+                    customResponseListener.onFailure(new WLFailResponse(WLErrorCode.UNRESPONSIVE_HOST, e.Message, requestOptions));
+                    return;
+                }
 
                 // Since the case is a failure, invoke error callback with original request
                 customResponseListener.onFailure(new WLFailResponse(errorResponse, requestOptions));

@@ -333,7 +333,7 @@ namespace IBM.Fenmeto
 				// The name comparison is ordinal and case-sensitive.
 				if (item.Key.Equals(headerName))
 				{
-					return item.Value.ToString();
+					return String.Join(", ", item.Value);
 				}
 			}
 			return null;

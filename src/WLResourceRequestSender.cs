@@ -123,7 +123,7 @@ namespace IBM.Fenmeto
 						String scope = WLAuthorizationManager.getInstance().getAuthorizationScope(challengeResponseHeaderValue);
 						// The listener carries the request state so the request can be resent with
 						// attempt + 1 once a header has been obtained.
-						WLAuthorizationManager.getInstance().obtainAuthorizationHeader(scope, new ObtainAuthorizationHeaderListener1(url, handler, method, contentType, listener, requestBody, attempt));
+						WLAuthorizationManager.getInstance().obtainAuthorizationHeader(scope, new ObtainAuthorizationHeaderListener1(request, url, handler, method, contentType, listener, requestBody, attempt));
 					}
 					else
 					{
@@ -155,8 +155,9 @@ namespace IBM.Fenmeto
 			private String method;
 			private String contentType;
 			private HttpClientHandler handler;
+			private HttpClient request;
 
-			public ObtainAuthorizationHeaderListener1(Uri uri, HttpClientHandler handler, String method, String contentType, WLHttpResponseListener listener, byte[] requestBody, int attempt)
+			public ObtainAuthorizationHeaderListener1(HttpClient request, Uri uri, HttpClientHandler handler, String method, String contentType, WLHttpResponseListener listener, byte[] requestBody, int attempt)
 			{
 				this.uri = uri;
 				this.listener = listener;
@@ -165,13 +166,11 @@ namespace IBM.Fenmeto
 				this.method = method;
 				this.contentType = contentType;
 				this.handler = handler;
-
+				this.request = request;
 			}
 			public void onSuccess(WLResponse response)
 			{
-				// A new client is built on the same handler, so cookies carry over but default
-				// headers from the original client do not.
-				var request = new HttpClient(handler);
+				// The request's own client is sent again, so its headers and timeout stay.
 				WLResourceRequestSender.getInstance().sendRequest(request, handler, uri, method, contentType, listener, requestBody, attempt + 1);
 			}
 

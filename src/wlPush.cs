@@ -470,8 +470,9 @@ namespace IBM.Fenmeto
 
             if (channel != null)
             {
-                // A handler is added on every call, and the same channel object may come back each
-                // time, so repeated calls can deliver each notification more than once.
+                // The same channel object may come back each time, so the handler is taken off
+                // before it is added and each notification is delivered once.
+                channel.PushNotificationReceived -= OnPushNotification;
                 channel.PushNotificationReceived += OnPushNotification;
             }
 

@@ -1,6 +1,7 @@
 using System;
 using System.Text.RegularExpressions;
 using IBM.Fenmeto;
+using Newtonsoft.Json.Linq;
 using StubServer;
 using Xunit;
 
@@ -21,6 +22,31 @@ namespace Security.Tests
             Assert.IsNotType<WLFailResponse>(response);
             Assert.True((bool)response.getResponseJSON()["isSuccessful"]);
             Assert.NotNull(WLAuthorizationManager.getInstance().getClientId());
+        }
+
+        [Fact]
+        public void ServerThatDoesNotAnswerIsAnUnresponsiveHost()
+        {
+            Server server = TestServer.Reset();
+            server.Stop();
+            try
+            {
+                var connect = Assert.IsType<WLFailResponse>(Listener.Connect());
+                Assert.Equal("UNRESPONSIVE_HOST", connect.getErrorCode().toString());
+
+                WLClient.getInstance().logActivity("offline");
+                var invoke = new Listener();
+                WLClient.getInstance().invokeProcedure(new WLProcedureInvocationData("Calculator", "add"), invoke, null);
+                Assert.Equal("UNRESPONSIVE_HOST", Assert.IsAssignableFrom<WLFailResponse>(invoke.Wait()).getErrorCode().toString());
+
+                var form = new ShopLogin("alice", "secret", "POST");
+                form.handleChallenge(new JObject());
+                Assert.True(Wait.Until(() => form.Error != null));
+            }
+            finally
+            {
+                server.Start();
+            }
         }
 
         [Fact]
@@ -63,6 +89,7 @@ namespace Security.Tests
             var error = Assert.Throws<FenmetoException>(() => WLClient.getInstance().connect(new Listener()));
             Assert.Equal("A connect to the server is already in progress.", error.Message);
             first.Wait();
+            Assert.True(Wait.Until(() => !WLClient.getInstance().connectInProgress));
         }
 
         [Fact]

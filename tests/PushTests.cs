@@ -85,6 +85,22 @@ namespace Security.Tests
         }
 
         [Fact]
+        public void NotificationReachesTheAppOnceAfterASecondConnect()
+        {
+            WLPush push = readyPush();
+            Listener.Connect();
+            succeeds(l => push.subscribeTag("sports", null, l));
+            while (app.Messages.TryDequeue(out _)) { }
+
+            send("tag=sports", "raw", "Goal", new JObject { { "score", "2-0" } });
+
+            Assert.True(Wait.Until(() => !app.Messages.IsEmpty));
+            System.Threading.Thread.Sleep(500);
+            Assert.Single(app.Messages);
+            succeeds(l => push.unsubscribeTag("sports", l));
+        }
+
+        [Fact]
         public void ToastAndRawReachTheTagOrAliasListener()
         {
             WLPush push = readyPush();

@@ -71,10 +71,34 @@ namespace Security.Tests
         }
 
         [Fact]
+        public void SendAfterTheBearerChallengeKeepsTheRequestsHeaders()
+        {
+            serverGranting("accounts", "orders");
+            obtain("accounts");
+            var request = new WLResourceRequest("/adapters/orders/list", WLResourceRequest.POST);
+            request.setHeader("X-Req", "r1");
+
+            JObject headers = (JObject)sent(request, request.send)["headers"];
+
+            Assert.Equal("r1", (string)headers["X-Req"]);
+            Assert.Equal(WLAuthorizationManager.getInstance().getCachedAuthorizationHeader(), (string)headers["Authorization"]);
+        }
+
+        [Fact]
+        public void HeaderValuesAreReadBack()
+        {
+            var request = new WLResourceRequest("/adapters/orders/list", WLResourceRequest.GET);
+            request.setHeader("X-Req", "r1");
+            request.setHeader("X-Req", "r2");
+
+            Assert.Equal("r1, r2", request.getHeaders("X-Req"));
+        }
+
+        [Fact]
         public void EveryKindOfBodyArrives()
         {
             serverGranting("accounts");
-            // The first send obtains the token; a resend after a 401 carries no headers of the request's own.
+            // The first send obtains the token.
             var form = new WLResourceRequest("/adapters/accounts/form", WLResourceRequest.POST);
             JObject formAnswer = sent(form, l => form.send(new Dictionary<string, string> { { "a b", "x&y" } }, l));
             Assert.Equal("a+b=x%26y", (string)formAnswer["body"]);
