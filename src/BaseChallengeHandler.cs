@@ -87,9 +87,22 @@ namespace IBM.Fenmeto
         /// <param name="wlResponse">The wl response.</param>
         protected void submitFailure(WLResponse wlResponse)
         {
-            // A failure drops both the active request and every queued one without notifying the
-            // queued requests.
-            clearChallengeRequests();
+            // A failure drops both the active request and every queued one, and each of them
+            // fails with the given response.
+            List<WLRequest> failed;
+            lock (this)
+            {
+                failed = new List<WLRequest>(requestWaitingList);
+                if (activeRequest != null)
+                {
+                    failed.Insert(0, activeRequest);
+                }
+                clearChallengeRequests();
+            }
+            foreach (WLRequest request in failed)
+            {
+                request.failChallenge(wlResponse);
+            }
         }
 
         /// <summary>

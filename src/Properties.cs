@@ -118,8 +118,9 @@ namespace IBM.Fenmeto
                     // without '=' are skipped by the length check.
                     if (!line.StartsWith(HASH))
                     {
-                        // Anything after a second '=' is lost. For example, "url=a=b" stores "a".
-                        string[] keyValue = line.Split('=');
+                        // The value runs from the first '=' to the end. For example, "url=a=b"
+                        // stores "a=b".
+                        string[] keyValue = line.Split('=', 2);
                         if (keyValue.Length >= 2)
                         {
                             keyValue[0] = keyValue[0].Trim();

@@ -116,7 +116,9 @@ namespace IBM.Fenmeto
                     else 
                     {
                         int start = location.IndexOf('=');
-                        int length = location.IndexOf('&') - start;
+                        // The code runs to the first '&', or to the end when it is the last parameter.
+                        int end = location.IndexOf('&');
+                        int length = (end < 0 ? location.Length : end) - start;
                         string grantCode = location.Substring(start + 1, length - 1);
                         if (grantCode == null)
                         {
@@ -551,6 +553,7 @@ namespace IBM.Fenmeto
             catch (Exception e)
             {
                 WLUtils.LOG("invokeInstanceRegistrationRequest Exception " + e.StackTrace);
+                new RegistrationResponselistener(this, listener).onFailure(new WLFailResponse(WLErrorCode.AUTHORIZATION_FAILURE, e.Message, null));
             }
         }
 
@@ -586,8 +589,7 @@ namespace IBM.Fenmeto
             {
                 WLUtils.LOG("invokeInstanceRegistrationRequest Exception " + e.StackTrace);
                 // Any failure returns null. sendRequest then throws on iterating null, and
-                // invokeRegistrationRequest catches that and only logs it, so no listener is
-                // called.
+                // invokeRegistrationRequest fails the queued registration listeners.
                 return null;
             }
         }
@@ -737,10 +739,13 @@ namespace IBM.Fenmeto
                 string[] jwtParts = clientId.Split('.');
                 if (jwtParts.Length == 3)
                 {
-                    string tokenplId = jwtParts[1];
-                  
-                    // DecodeFromBase64String expects standard, padded base64, unlike
-                    // getIdTokenJSON, which pads the string itself.
+                    // DecodeFromBase64String expects standard, padded base64, so a base64url part
+                    // is turned back and padded first.
+                    string tokenplId = jwtParts[1].Replace('-', '+').Replace('_', '/');
+                    while (tokenplId.Length % 4 != 0)
+                    {
+                        tokenplId = tokenplId + "=";
+                    }
                     IBuffer unprotectedBytes = CryptographicBuffer.DecodeFromBase64String(tokenplId);
                     string clientIdClean = CryptographicBuffer.ConvertBinaryToString(BinaryStringEncoding.Utf8, unprotectedBytes);
                     JObject tjSON = JObject.Parse(clientIdClean);
@@ -782,6 +787,7 @@ namespace IBM.Fenmeto
             catch (Exception e)
             {
                 WLUtils.LOG("invokeTokenRequest Exception " + e.StackTrace);
+                listener.onFailure(new WLFailResponse(WLErrorCode.AUTHORIZATION_FAILURE, e.Message, null));
             }
         }
 
@@ -794,8 +800,8 @@ namespace IBM.Fenmeto
                 JObject tokens = response.getResponseJSON();
                 try
                 {
-                    // A response without access_token releases nobody and leaves
-                    // authorizationInProgress set.
+                    // A response without access_token fails the queued listeners and ends the
+                    // authorization in progress.
                     if (tokens.GetValue(JSON_ACCESS_TOKEN_KEY) != null)
                     {
                         this.saveToken((string)tokens.GetValue(JSON_ACCESS_TOKEN_KEY), (string)tokens.GetValue(JSON_ID_TOKEN_KEY));
@@ -812,11 +818,15 @@ namespace IBM.Fenmeto
                         }
                         releaseAuthorizationQueueOnSuccess(scope, response);
                     }
+                    else
+                    {
+                        abortAuthorization(new WLFailResponse(WLErrorCode.AUTHORIZATION_FAILURE, null, null));
+                    }
                 }
                 catch (Exception e)
                 {
                     WLUtils.LOG("onTokenSuccess Exception " + e.StackTrace);
-                    
+                    abortAuthorization(new WLFailResponse(WLErrorCode.AUTHORIZATION_FAILURE, e.Message, null));
                 }
             }
         }
@@ -948,6 +958,8 @@ namespace IBM.Fenmeto
                     // Splits on both '\\' and '.', because the string is turned into a character
                     // array of separators.
                     string[] jwtParts = idToken.Split("\\.".ToCharArray());
+                    // The payload is base64url: '-' and '_' stand for '+' and '/'.
+                    jwtParts[1] = jwtParts[1].Replace('-', '+').Replace('_', '/');
                     // Pads the base64url payload with '=' until its bit count is a multiple of 8;
                     // a 10-character part (60 bits) becomes 12 characters (72 bits). The loop only
                     // ends when the length is even, so the lengths it can finish on are fixed by

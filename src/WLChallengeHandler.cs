@@ -32,15 +32,16 @@ namespace IBM.Fenmeto
                 }
                 else
                 {
-                    // Throws if no request is active; the catch below only logs, and activeRequest
-                    // then stays as it was.
+                    // Throws if no request is active; the catch below logs it and clears the
+                    // active request.
                     activeRequest.submitAnswer(getRealm(), answer);
                 }
                 this.activeRequest = null;
             }
             catch (Exception ex)
             {
-                WLUtils.LOG(ex.StackTrace);
+                WLUtils.LOG(ex.Message + " " + ex.StackTrace);
+                this.activeRequest = null;
             }
         }
 

@@ -166,9 +166,9 @@ namespace IBM.Fenmeto
                     requestOptions = new WLRequestOptions();
                 }
 
-                // addParameter throws on a duplicate name, so options that already hold the ACTION
-                // parameter, such as options reused from an earlier connect, are rejected.
-                requestOptions.addParameter(WLConsts.ACTION, WLConsts.TEST);
+                // The ACTION parameter is set, not added, so options that already hold it, such as
+                // options reused from an earlier connect, connect again.
+                requestOptions.getParameters()[WLConsts.ACTION] = WLConsts.TEST;
                 requestOptions.setResponseListener(responseListener);
                 WLAuthorizationManager.getInstance().stopAuthorizationProgress();
                 reqListener = new InitRequestListener();

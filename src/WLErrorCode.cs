@@ -39,8 +39,7 @@ namespace IBM.Fenmeto
 
         /// <summary>
         /// Static field initializers run before this body, so every instance exists when it is
-        /// added. AUTHORIZATION_FAILURE is not added, so valueOf returns a new instance with an
-        /// empty description for that name.
+        /// added.
         /// </summary>
         static WLErrorCode() {
             errorCodes.Add("UNEXPECTED_ERROR",UNEXPECTED_ERROR);
@@ -50,6 +49,7 @@ namespace IBM.Fenmeto
             errorCodes.Add("PROCEDURE_PROTECTED_ERROR",PROCEDURE_PROTECTED_ERROR);
             errorCodes.Add("APP_VERSION_ACCESS_DENIAL",APP_VERSION_ACCESS_DENIAL);
             errorCodes.Add("APP_VERSION_ACCESS_NOTIFY" , APP_VERSION_ACCESS_NOTIFY);
+            errorCodes.Add("AUTHORIZATION_FAILURE", AUTHORIZATION_FAILURE);
 
         }
 

@@ -210,7 +210,7 @@ namespace IBM.Fenmeto
         /// <returns>Http message and response code with the failion indicated</returns>
         public override string ToString()
         {
-            return base.ToString() + " WLFailResponse [errorMsg=" + errorMsg + ", errorCode=" + errorCode + "]";
+            return base.ToString() + " WLFailResponse [errorMsg=" + errorMsg + ", errorCode=" + errorCode?.toString() + "]";
         }
 
         /// <summary>

@@ -139,12 +139,16 @@ namespace IBM.Fenmeto
             {
                 // Non-standard locale with more than two parts, retry with its first two parts
                 string[] macoslocales = systemLocale.Split('-');
-                // Only locales with more than two parts are retried; for two parts or fewer ci
-                // stays null and ci.ToString below throws NullReferenceException. Example:
-                // "zh-Hans-CN" is retried as "zh-Hans".
+                // Only locales with more than two parts are retried; for two parts or fewer the
+                // invariant culture stands in, so the preferences or English give the message.
+                // Example: "zh-Hans-CN" is retried as "zh-Hans".
                 if (macoslocales.Length > 2) 
                 {
                     ci = new CultureInfo(macoslocales[0] + "-" + macoslocales[1]);
+                }
+                else
+                {
+                    ci = CultureInfo.InvariantCulture;
                 }
             }
 

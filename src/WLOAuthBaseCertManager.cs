@@ -41,7 +41,7 @@ namespace IBM.Fenmeto
         protected static readonly string PUBLIC_KEY = "publicKey";
         protected static readonly string PRIVATE_KEY = "privateKey";
         protected static readonly string PROVISIONING_ENTITY_FOR_KEYS = "WLAuthorizationManagerProvisioningEntity";
-        protected static readonly int RSA_KEY_SIZE = 512;
+        protected static readonly int RSA_KEY_SIZE = 2048;
 
         /// <summary>
         /// A null provisioning entity maps to the default entity name, so null and that name
@@ -130,14 +130,14 @@ namespace IBM.Fenmeto
         }
 
         /**
-         * Generates a 1024-bit RSA key pair and stores both keys, Base64 encoded,
-         * in the application's local settings.
+         * Generates an RSA key pair of the given size and stores both keys, Base64
+         * encoded, in the application's local settings.
          */
         public void generateKeyPair(string provisioningEntity, int rsaKeySize)
         {
             AsymmetricKeyAlgorithmProvider keyAlgorithmProvider = AsymmetricKeyAlgorithmProvider.OpenAlgorithm(AsymmetricAlgorithmNames.RsaSignPkcs1Sha256);
 
-            CryptographicKey keys = keyAlgorithmProvider.CreateKeyPair(1024);
+            CryptographicKey keys = keyAlgorithmProvider.CreateKeyPair((uint)rsaKeySize);
             String privateKeyBase64 = CryptographicBuffer.EncodeToBase64String(keys.Export());
             String publicKeyBase64 = CryptographicBuffer.EncodeToBase64String(keys.ExportPublicKey());
 

@@ -34,9 +34,9 @@ namespace IBM.Fenmeto
             bool retval=false;
             try
             {
-                // The key "isSuccessful" lookup returns false when the key is absent. A value that
-                // is not boolean throws a conversion error, which is not caught here.
-                retval = getResult().Value<bool>(WLConsts.JSON_KEY_IS_SUCCESSFUL);
+                // The key "isSuccessful" lookup returns false when the key or the result is absent.
+                // A value that is not boolean throws a conversion error, which is not caught here.
+                retval = getResult()?.Value<bool>(WLConsts.JSON_KEY_IS_SUCCESSFUL) ?? false;
             }
             catch (JsonReaderException)
             {
@@ -54,12 +54,14 @@ namespace IBM.Fenmeto
         {
             if (jsonResult == null)
             {
-                // Unlike the fail response, this does not guard against missing braces, so
-                // Substring throws on text without them.
+                // As in the fail response, text without a {...} span has no result.
                 int jsonStart = responseText.IndexOf("{");
                 int jsonEnd = responseText.LastIndexOf("}") + 1;
-                string jsonString = responseText.Substring(jsonStart, jsonEnd - jsonStart);
-                jsonResult = JObject.Parse(jsonString);
+                if (jsonStart != -1 && jsonEnd > jsonStart)
+                {
+                    string jsonString = responseText.Substring(jsonStart, jsonEnd - jsonStart);
+                    jsonResult = JObject.Parse(jsonString);
+                }
             }
             return jsonResult;
         }

@@ -283,10 +283,11 @@ namespace IBM.Fenmeto
 
             try
             {
-                // End the response operation
-                using (response = (HttpWebResponse)postRequest.EndGetResponse(asyncResult)) { }
-
-                processSuccessResponse(response);
+                // End the response operation; the response is disposed once it has been read.
+                using (response = (HttpWebResponse)postRequest.EndGetResponse(asyncResult))
+                {
+                    processSuccessResponse(response);
+                }
 
             }
             catch (WebException ex)
@@ -349,10 +350,9 @@ namespace IBM.Fenmeto
             
             JObject responseJSON = WLUtils.parseResponseTextToJSON(responseText);
 
-            // A non-200 response without the success key reaches neither listener here. A 200 or a
-            // body carrying success data goes through success handling first, then the custom
-            // challenge check.
-            if ((response.StatusCode == HttpStatusCode.OK) || (responseJSON[WLConsts.AUTHENTICATION_SUCCESS] != null))
+            // Any 2xx, or a body carrying success data, goes through success handling first, then
+            // the custom challenge check.
+            if (((int)response.StatusCode >= 200 && (int)response.StatusCode <= 299) || (responseJSON != null && responseJSON[WLConsts.AUTHENTICATION_SUCCESS] != null))
             {
                 WLResponse wlresponse = new WLResponse(response, requestOptions, responseText);
                 checkResponseForSuccesses(wlresponse);
@@ -468,6 +468,7 @@ namespace IBM.Fenmeto
                 JObject responseJSON = response.getResponseJSON();
                 
                 JObject challenges;
+                bool failureReported = false;
                 try
                 {
                     challenges = responseJSON.Value<JObject>(WLConsts.AUTHENTICATION_FAILURE);
@@ -482,15 +483,16 @@ namespace IBM.Fenmeto
 
                         // Get the challenge handler and notify it about the failure.
                         WLChallengeHandler wlChallengeHandler = WLClient.getInstance().getWLChallengeHandler(realm);
-                        // Each realm without a handler reports a failure of its own, so a 403 that
-                        // names two such realms calls onFailure twice.
+                        // The first realm without a handler reports the failure; the request's
+                        // listener hears it once however many such realms the 403 names.
                         if (wlChallengeHandler != null)
                         {
                             wlChallengeHandler.handleFailure(challengeJSON);
                             wlChallengeHandler.clearWaitingList();
                         }
-                        else
+                        else if (!failureReported)
                         {
+                            failureReported = true;
                             this.requestListener.onFailure(new WLFailResponse(response, requestOptions));
                         }
 
@@ -559,8 +561,7 @@ namespace IBM.Fenmeto
         /// <summary>
         /// A response is a WL 401 only when its auth header equals the composite-challenge value
         /// exactly. Outside windowsphone8 the status must also be 401. On windowsphone8 the status
-        /// must be 403, and the body must lack the authentication-failure key. The WP branch
-        /// indexes the JSON without a null check.
+        /// must be 403, and the body, if it is JSON, must lack the authentication-failure key.
         /// </summary>
         private bool isWl401(WLResponse response)
         {
@@ -573,7 +574,7 @@ namespace IBM.Fenmeto
             {
                 
                 
-                if (response.getStatus() == HttpStatusCode.Forbidden && response.getResponseJSON()[WLConsts.AUTHENTICATION_FAILURE] == null)
+                if (response.getStatus() == HttpStatusCode.Forbidden && (response.getResponseJSON() == null || response.getResponseJSON()[WLConsts.AUTHENTICATION_FAILURE] == null))
                 {
                     // OAuth
                     string authHeaderValue = response.getHeaderValue(WLConsts.AUTHENTICATE) != null ? response.getHeaderValue(WLConsts.AUTHENTICATE) : response.getoAuthHeaderValue(WLConsts.AUTHENTICATE);
@@ -929,6 +930,17 @@ namespace IBM.Fenmeto
         }
 
 
+        /// <summary>
+        /// Tells the listener that the challenge this request waited on failed, with the
+        /// handler's response, or with UNEXPECTED_ERROR when it gave none.
+        /// </summary>
+        internal void failChallenge(WLResponse response)
+        {
+            WLFailResponse failure = (response != null) ? new WLFailResponse(response) : new WLFailResponse(WLErrorCode.UNEXPECTED_ERROR, null, requestOptions);
+            failure.setOptions(requestOptions);
+            requestListener.onFailure(failure);
+        }
+
         internal void submitAnswer(String realm, Object answer)
         {
             // This method doesn't need to check if the realm has actually started a challenge handling
@@ -966,9 +978,6 @@ namespace IBM.Fenmeto
             WLAuthorizationManager.getInstance().addClientIdHeaderToRequest(postRequest);
 
             
-            // thisResult is set only after BeginGetRequestStream returns. If the callback runs
-            // synchronously first, the comparison in customRequestCallback fails and the stream is
-            // not ended there.
             // A GET has no request stream, so its response is asked for at once.
             if (postRequest.Method == WLConsts.GET)
                 postRequest.BeginGetResponse(new AsyncCallback(customResponseCallback), postRequest);
@@ -986,13 +995,10 @@ namespace IBM.Fenmeto
             HttpWebRequest postRequest = (HttpWebRequest)result.AsyncState;
             
             Stream postStream = null;
-            // The request stream is ended only for the call started in sendCustomRequest. A custom
-            // request therefore sends no body.
-            if (result == thisResult)
+            // The request stream is ended here, whether this callback runs before or after
+            // BeginGetRequestStream returns in sendCustomRequest. A custom request sends no body.
+            using (postStream = postRequest.EndGetRequestStream(result))
             {
-                using (postStream = postRequest.EndGetRequestStream(result))
-                {
-                }
             }
            
 
@@ -1021,9 +1027,8 @@ namespace IBM.Fenmeto
                 }
                 else
                 {
-                    // On Windows Phone the response is disposed when this using block ends, before
-                    // processCustomResponse reads it.
-                    using (response = (HttpWebResponse)(postRequest.EndGetResponse(asyncResult))) { }
+                    // The response is disposed below, after processCustomResponse has read it.
+                    response = (HttpWebResponse)(postRequest.EndGetResponse(asyncResult));
                 }
 
                 this.processCustomResponse(response, this.customResponseListener);

@@ -160,7 +160,8 @@ namespace IBM.Fenmeto
 				String[] queryParams = pathAndQuery[1].Split('&');
 				foreach (String keyValue in queryParams)
 				{
-					queryParameters.Add(keyValue.Split('=')[0], keyValue.Split('=')[1]);
+					// A parameter without '=' gets an empty value.
+					queryParameters.Add(keyValue.Split('=')[0], keyValue.Contains('=') ? keyValue.Split('=')[1] : "");
 				}
 			}
 
@@ -178,7 +179,8 @@ namespace IBM.Fenmeto
 				String[] queryParams = urlStrAndQuery[1].Split('&');
 				foreach (String keyValue in queryParams)
 				{
-					queryParameters.Add(keyValue.Split('=')[0], keyValue.Split('=')[1]);
+					// A parameter without '=' gets an empty value.
+					queryParameters.Add(keyValue.Split('=')[0], keyValue.Contains('=') ? keyValue.Split('=')[1] : "");
 				}
 			}
 
@@ -547,7 +549,8 @@ namespace IBM.Fenmeto
 			{
 				String urlQueryString = WLUtils.UrlEncode(queryParameters);
 
-				url = new Uri(url + "?" + urlQueryString);
+				// The query is built on the URL's path, so a second send does not repeat it.
+				url = new Uri(url.GetLeftPart(UriPartial.Path) + "?" + urlQueryString);
 			}
 			catch (FormatException)
 			{

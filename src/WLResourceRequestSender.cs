@@ -106,7 +106,10 @@ namespace IBM.Fenmeto
 				{
 					listener.onSuccess(wlResponse);
 				}
-				else if (wlResponse.getStatus().Equals(HttpStatusCode.Unauthorized) || wlResponse.getStatus().Equals(HttpStatusCode.Forbidden))
+				// A 401 or 403 without a WWW-Authenticate header asks for no authorization and
+				// fails as any other status does.
+				else if ((wlResponse.getStatus().Equals(HttpStatusCode.Unauthorized) || wlResponse.getStatus().Equals(HttpStatusCode.Forbidden))
+					&& response.Headers.Contains(WLAuthorizationManager.WWW_AUTHENTICATE_HEADER))
 				{
 					// Attempts 1 and 2 trigger a retry, so there are at most three sends before an
 					// authorization failure is reported.
@@ -142,6 +145,8 @@ namespace IBM.Fenmeto
 				WLUtils.LOG("[WLResourceRequestSender] sendRequest - message - " + e.Message);
 				WLUtils.LOG("[WLResourceRequestSender] sendRequest - code - " + e.GetHashCode());
 				WLUtils.LOG("[WLResourceRequestSender] sendRequest - exception - " + e.StackTrace);
+				// A send that throws, such as a refused connection or a timeout, fails the request.
+				listener.onFailure(null, e);
 			}
 
 		}

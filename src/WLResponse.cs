@@ -61,6 +61,7 @@ namespace IBM.Fenmeto
             this.responseJSON = response.responseJSON;
             this.httpWebResponse = response.httpWebResponse;
             this.headers = response.headers;
+            this.oAuthHeaders = response.oAuthHeaders;
         }
         #region Constructors
         /// <summary>
@@ -72,6 +73,7 @@ namespace IBM.Fenmeto
         {
             this.status = response.StatusCode;
             this.responseText = responseText;
+            this.oAuthHeaders = response.Headers;
             // Fills responseJSON from any {...} span in the text. Text with no braces leaves
             // responseJSON null rather than throwing.
             this.responseTextToJSON(this.responseText);
@@ -284,7 +286,8 @@ namespace IBM.Fenmeto
             if (this.headers != null)
             {
                 string[] headers = this.headers.AllKeys;
-                bool exists = headers.Contains(headerName);
+                // Header names are compared without regard to case, as HTTP does.
+                bool exists = headers.Contains(headerName, StringComparer.OrdinalIgnoreCase);
                 if (!exists) {
                     return null;
                 }
@@ -347,8 +350,8 @@ namespace IBM.Fenmeto
         /// <returns>The http code, the response content.</returns>
         public override string ToString()
         {
-            // Throws if requestOptions is null.
-            return "WLResponse [invocationContext=" + requestOptions.getInvocationContext() 
+            // A response built without request options shows no invocation context.
+            return "WLResponse [invocationContext=" + requestOptions?.getInvocationContext() 
                    + ", responseText=" + responseText + ", responseJSON=" + responseJSON + ", status="+status+"]";
         }
     }

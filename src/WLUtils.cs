@@ -84,12 +84,11 @@ namespace IBM.Fenmeto
         {
 
             int start = responseText.IndexOf('{');
-            // LastIndexOf returns -1 when absent, so end becomes 0 and never equals -1; a missing
-            // '}' then gives a negative Substring length, which throws ArgumentOutOfRangeException
-            // instead of returning null.
+            // LastIndexOf returns -1 when absent, so a missing '}' makes end 0; that, or a '}'
+            // before the '{', returns null.
             int end = responseText.LastIndexOf('}') + 1;
 
-            if (start == -1 || end == -1)
+            if (start == -1 || end <= start)
             {
                 return null;
             }

@@ -152,10 +152,12 @@ namespace IBM.Fenmeto
         internal void addSubscribedEventSource(string alias)
         {
             // Removing the sibling aliases first keeps at most one alias per adapter and event
-            // source pair in the list. List.Add does not check for duplicates, so subscribing the
-            // same alias twice adds it twice.
+            // source pair in the list, and an alias already there is not added twice.
             removeOldSubscribedAliases(alias);
-            subscribedEventSources.Add(alias);
+            if (!subscribedEventSources.Contains(alias))
+            {
+                subscribedEventSources.Add(alias);
+            }
         }
 
         /// <summary>
@@ -164,7 +166,10 @@ namespace IBM.Fenmeto
         /// <param name="tagName">The tag name.</param>
         internal void addSubscribedTag(string tagName)
         {
-            subscribedTags.Add(tagName);
+            if (!subscribedTags.Contains(tagName))
+            {
+                subscribedTags.Add(tagName);
+            }
         }
 
         /// <summary>
@@ -174,8 +179,7 @@ namespace IBM.Fenmeto
         internal void removeSubscribedEventSource(string alias)
         {
             removeOldSubscribedAliases(alias);
-            // List.Remove takes out only the first match, so a duplicate left by repeated
-            // subscribes would still report as subscribed.
+            // The list holds each alias once, so one Remove unsubscribes it.
             subscribedEventSources.Remove(alias);
         }
 
@@ -337,17 +341,15 @@ namespace IBM.Fenmeto
                 pushOptions = new WLPushOptions();
 
             Dictionary<string, string> subscriptionParameters = pushOptions.subscriptionParameters;
-            // Builds the JSON object by hand: keys and values are inserted as they are, with no
-            // escaping. For example, {"a":"1","b":"2"} is built from two parameters, and the
+            // Builds the JSON object by hand: keys and values are written as escaped JSON
+            // strings. For example, {"a":"1","b":"2"} is built from two parameters, and the
             // trailing comma is trimmed below.
             StringBuilder subscribe = new StringBuilder("{");
             foreach (string par in subscriptionParameters.Keys)
             {
-                subscribe.Append("\"");
-                subscribe.Append(par);
-                subscribe.Append("\":\"");
-                subscribe.Append(subscriptionParameters[par]);
-                subscribe.Append("\"");
+                subscribe.Append(Newtonsoft.Json.JsonConvert.ToString(par));
+                subscribe.Append(":");
+                subscribe.Append(Newtonsoft.Json.JsonConvert.ToString(subscriptionParameters[par]));
                 subscribe.Append(",");
             }
 
@@ -601,10 +603,12 @@ namespace IBM.Fenmeto
             string alias = (string)payload[WLConsts.ALIAS_FIELD];
             if (alias != null)
             {
-                // Throws if registeredEventSources is still null or the alias was never registered
-                // in this session.
-                RegisteredEventSource eventSource = registeredEventSources[alias];
-                eventSource.eventSourceListener.onReceive(props.ToString(), payload.ToString());
+                // An alias that was not registered in this session has no listener to hear it.
+                RegisteredEventSource eventSource;
+                if (registeredEventSources != null && registeredEventSources.TryGetValue(alias, out eventSource))
+                {
+                    eventSource.eventSourceListener.onReceive(props.ToString(), payload.ToString());
+                }
             }
             else
             {

@@ -156,9 +156,11 @@ namespace Security.Tests
             {
                 var shop = new ShopLogin("alice", "wrong", method);
                 client.registerChallengeHandler(shop);
-                invoke("Shop", "getOrders");
+                Listener first = invoke("Shop", "getOrders"), second = invoke("Shop", "getOrders");
                 Assert.True(Wait.Until(() => shop.Error != null));
                 Assert.Equal("Wrong user name or password", shop.Error);
+                Assert.IsAssignableFrom<WLFailResponse>(first.Wait());
+                Assert.IsAssignableFrom<WLFailResponse>(second.Wait());
             }
         }
 

@@ -42,6 +42,11 @@ namespace Security.Tests
                 var form = new ShopLogin("alice", "secret", "POST");
                 form.handleChallenge(new JObject());
                 Assert.True(Wait.Until(() => form.Error != null));
+
+                var resource = new WLResourceRequest("/adapters/accounts/balance", WLResourceRequest.GET);
+                var sent = new Listener();
+                resource.send(sent);
+                Assert.IsType<WLFailResponse>(sent.Wait());
             }
             finally
             {
@@ -96,9 +101,10 @@ namespace Security.Tests
         public void EachConnectIsANewSessionWithItsCookie()
         {
             TestServer.Reset();
-            Listener.Connect();
+            var options = new WLRequestOptions();
+            Listener.Connect(options);
             string first = WLClient.getInstance().getCookies();
-            Listener.Connect();
+            Assert.IsNotType<WLFailResponse>(Listener.Connect(options));
             string second = WLClient.getInstance().getCookies();
 
             Assert.StartsWith(Server.SESSION_COOKIE + "=", first);

@@ -41,6 +41,8 @@ namespace Security.Tests
             Assert.True(verifies(jws));
 
             string[] parts = jws.Split('.');
+            JObject jpk = (JObject)JObject.Parse(Encoding.UTF8.GetString(b64u(parts[0])))["jpk"];
+            Assert.Equal(2048, b64u((string)jpk["mod"]).Length * 8);
             string forged = parts[0] + "." + Base64Url(new JObject { { "clientId", "abd" } }.ToString()) + "." + parts[2];
             Assert.False(verifies(forged));
         }

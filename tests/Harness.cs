@@ -68,10 +68,10 @@ namespace Security.Tests
         public bool Answered { get { return answer.Task.IsCompleted; } }
 
         /// <summary>Connects and waits for the answer, and for the connect to end (its listener hears first).</summary>
-        public static WLResponse Connect()
+        public static WLResponse Connect(WLRequestOptions options = null)
         {
             var listener = new Listener();
-            WLClient.getInstance().connect(listener);
+            WLClient.getInstance().connect(listener, options);
             WLResponse response = listener.Wait();
             Assert.True(Security.Tests.Wait.Until(() => !WLClient.getInstance().connectInProgress));
             return response;

@@ -113,7 +113,7 @@ namespace Security.Tests
             Assert.Equal("Kick-off", (string)toast.props["alert"]);
             Assert.Equal("ToastText01", (string)toast.props["template"]);
             Assert.Equal("Kick-off", (string)toast.props["text"][0]["content"]);
-            Assert.Equal(new JObject { { "match", "final" } }, toast.payload);
+            Assert.Equal(new JObject { { "match", "final" } }.ToString(), toast.payload.ToString());
 
             send("alias=news", "raw", "Extra", new JObject { { "story", 7 } });
             var raw = next(app.Received);
@@ -126,6 +126,12 @@ namespace Security.Tests
             Assert.Equal("Breaking", (string)aliasToast.props["alert"]);
             Assert.Equal("news", (string)aliasToast.payload["alias"]);
             Assert.True(app.Messages.IsEmpty);
+
+            // An alias that this app never registered reaches no listener, and later ones still arrive.
+            send("tag=sports", "raw", "Other", new JObject { { "alias", "weather" } });
+            send("tag=sports", "raw", "Goal", new JObject { { "score", "3-0" } });
+            Assert.Equal("3-0", (string)next(app.Messages).payload["score"]);
+            Assert.True(app.Received.IsEmpty);
         }
 
         [Fact]

@@ -104,20 +104,24 @@ namespace Security.Tests
             Assert.Equal("a+b=x%26y", (string)formAnswer["body"]);
             Assert.Equal("application/x-www-form-urlencoded", (string)formAnswer["contentType"]);
 
-            var withQuery = new WLResourceRequest(new Uri(ROOT + "/adapters/accounts/transfer?from=a&to=b"), WLResourceRequest.POST);
+            var withQuery = new WLResourceRequest(new Uri(ROOT + "/adapters/accounts/transfer?from=a&to=b&draft"), WLResourceRequest.POST);
             withQuery.setQueryParameter("amount", "5");
             withQuery.setHeader("X-Purpose", "rent");
-            var http = new HttpListener();
-            withQuery.send("hello", http);
-            JObject text = Assert.IsType<WLResponse>(http.Wait()).getResponseJSON();
-            Assert.Equal(new JObject { { "from", "a" }, { "to", "b" }, { "amount", "5" } }, text["query"]);
+            JObject text = null;
+            for (int send = 0; send < 2; send++)
+            {
+                var http = new HttpListener();
+                withQuery.send("hello", http);
+                text = Assert.IsType<WLResponse>(http.Wait()).getResponseJSON();
+                Assert.Equal(new JObject { { "from", "a" }, { "to", "b" }, { "draft", "" }, { "amount", "5" } }.ToString(), text["query"].ToString());
+            }
             Assert.Equal("rent", (string)text["headers"]["X-Purpose"]);
             Assert.Equal("hello", (string)text["body"]);
             Assert.Equal("text/plain", (string)text["contentType"]);
 
             var json = new WLResourceRequest("/adapters/accounts/json", WLResourceRequest.PUT);
             JObject jsonAnswer = sent(json, l => json.send(new JObject { { "n", 1 } }, l));
-            Assert.Equal(new JObject { { "n", 1 } }, JObject.Parse((string)jsonAnswer["body"]));
+            Assert.Equal(new JObject { { "n", 1 } }.ToString(), JObject.Parse((string)jsonAnswer["body"]).ToString());
             Assert.Equal("application/json", (string)jsonAnswer["contentType"]);
 
             byte[] data = { 0, 1, 2, 250, 255 };
