@@ -982,7 +982,7 @@ namespace IBM.Fenmeto
             if (postRequest.Method == WLConsts.GET)
                 postRequest.BeginGetResponse(new AsyncCallback(customResponseCallback), postRequest);
             else
-                thisResult = postRequest.BeginGetRequestStream(new AsyncCallback(customRequestCallback), postRequest);
+                postRequest.BeginGetRequestStream(new AsyncCallback(customRequestCallback), postRequest);
         
 
         }
@@ -1008,8 +1008,6 @@ namespace IBM.Fenmeto
             if (postStream != null)
                 postStream.Dispose();
         }
-
-        IAsyncResult thisResult;
 
 
         async private void customResponseCallback(IAsyncResult asyncResult)
