@@ -19,7 +19,7 @@ namespace IBM.Fenmeto
                     {
                         WLClient.heartBeatTimer = new DispatcherTimer();
 
-                        WLClient.heartBeatTimer.Interval = System.TimeSpan.FromSeconds((double)WLClient.HEARTBEAT_INTERVAL);
+                        WLClient.heartBeatTimer.Interval = System.TimeSpan.FromSeconds(WLClient.HEARTBEAT_INTERVAL);
 
                         WLClient.heartBeatTimer.Tick += WLClient.getInstance().sendHeartBeat;
                         WLClient.heartBeatTimer.Start();

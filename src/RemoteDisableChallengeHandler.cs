@@ -37,9 +37,9 @@ namespace IBM.Fenmeto
         {
             try
             {
-                String message = ((JToken)challenge).Value<string>(PROTOCOL_MESSAGE);
-                String messageId = ((JToken)challenge).Value<string>(PROTOCOL_MESSAGE_ID);
-                String messageType = ((JToken)challenge).Value<string>(PROTOCOL_MESSAGE_TYPE);
+                String message = challenge.Value<string>(PROTOCOL_MESSAGE);
+                String messageId = challenge.Value<string>(PROTOCOL_MESSAGE_ID);
+                String messageType = challenge.Value<string>(PROTOCOL_MESSAGE_TYPE);
 
                 String storedMessageId = null;
                 ApplicationDataContainer localSettings = ApplicationData.Current.LocalSettings;
@@ -103,7 +103,7 @@ namespace IBM.Fenmeto
         {
             try
             {
-                createAndShowDisableDialogue(((JToken)error).Value<string>(PROTOCOL_MESSAGE), ((JToken)error).Value<String>(PROTOCOL_DOWNLOAD_LINK));
+                createAndShowDisableDialogue(error.Value<string>(PROTOCOL_MESSAGE), error.Value<String>(PROTOCOL_DOWNLOAD_LINK));
             }
             catch (JsonReaderException e)
             {

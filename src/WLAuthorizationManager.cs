@@ -420,8 +420,7 @@ namespace IBM.Fenmeto
 
         public bool isAuthorizationRequired(HttpWebResponse response)
         {
-            // GetHashCode on HttpStatusCode gives its numeric value, for example 401.
-            int status = response.StatusCode.GetHashCode();
+            int status = (int)response.StatusCode;
             string authenticationHeader = response.Headers[WWW_AUTHENTICATE_HEADER];
             // Without a WWW-Authenticate header no authorization is asked for; otherwise its value
             // is checked as the (status, header) overload does.
@@ -1148,8 +1147,7 @@ namespace IBM.Fenmeto
 
             public void onFailure(WLFailResponse response)
             {
-                // The cast requires the failure response to be a WLResponse instance.
-                listener.onFailure(new WLFailResponse((WLResponse)response));
+                listener.onFailure(new WLFailResponse(response));
             }
         }
 

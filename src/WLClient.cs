@@ -285,7 +285,7 @@ namespace IBM.Fenmeto
                 heartBeatTimer.Stop();
                 if (HEARTBEAT_INTERVAL > 0)
                 {
-                    heartBeatTimer.Interval = System.TimeSpan.FromSeconds((double)HEARTBEAT_INTERVAL);
+                    heartBeatTimer.Interval = System.TimeSpan.FromSeconds(HEARTBEAT_INTERVAL);
                     heartBeatTimer.Start();
                 }
             }
@@ -293,7 +293,7 @@ namespace IBM.Fenmeto
             {
                 heartBeatTimer = new DispatcherTimer();
 
-                heartBeatTimer.Interval = System.TimeSpan.FromSeconds((double)HEARTBEAT_INTERVAL);
+                heartBeatTimer.Interval = System.TimeSpan.FromSeconds(HEARTBEAT_INTERVAL);
 
                 heartBeatTimer.Tick += WLClient.getInstance().sendHeartBeat;
                 heartBeatTimer.Start();

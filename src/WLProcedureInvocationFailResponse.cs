@@ -37,7 +37,7 @@ namespace IBM.Fenmeto
         /// </summary>
         /// <param name="response">The response.</param>
         public WLProcedureInvocationFailResponse(WLFailResponse response)
-            : base((WLResponse)response)
+            : base(response)
         {
             // Copies the code and message as already parsed, including one set by hand that the
             // body would not reproduce.

@@ -152,7 +152,7 @@ namespace IBM.Fenmeto
             // A 307 is passed on as a success without reading its body and without checking it for
             // challenges. Every other status, including 4xx, is checked for challenges and then
             // also reported to onSuccess.
-            if (response.StatusCode.GetHashCode() == 307)
+            if (response.StatusCode == HttpStatusCode.TemporaryRedirect)
             {
                 WLResponse result = new WLResponse(response, requestOptions);
                 requestListener.onSuccess(result);
@@ -769,7 +769,7 @@ namespace IBM.Fenmeto
             // A number from 0 to 999999 is added, so two calls with the same options usually give
             // different URLs. A resend reuses requestURL, so it keeps the number it was first
             // built with.
-            properties.Add("x", new Random().Next(0, 1000000).ToString() ?? "");
+            properties.Add("x", new Random().Next(0, 1000000).ToString());
 
             String queryURL = WLUtils.UrlEncode(properties);
 

@@ -94,15 +94,12 @@ namespace IBM.Fenmeto
 				{
 					responseBody = await response.Content.ReadAsStringAsync();
 				}
-				var finalCookies = response.Headers;
 
 				WLResponse wlResponse = new WLResponse(response, responseBody);
-				// The hash of an HttpStatusCode is its numeric value, for example 404 for
-				// NotFound, so this range check covers 200 through 299.
-				int statusHashCode = wlResponse.getStatus().GetHashCode();
+				int status = (int)wlResponse.getStatus();
 
 				//Does not support redirect (3xx codes).
-				if (statusHashCode >= 200 && statusHashCode <= 299)
+				if (status >= 200 && status <= 299)
 				{
 					listener.onSuccess(wlResponse);
 				}
