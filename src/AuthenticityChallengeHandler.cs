@@ -85,13 +85,13 @@ namespace IBM.Fenmeto
 			try
 			{
 				string packageFamilyName = Package.Current.Id.FamilyName;
-				string owaspguid = wlConfig.getAppId();
+				string appId = wlConfig.getAppId();
 				string result = null;
 
 				ProccessAppAuthClass cp = new ProccessAppAuthClass();
 				// Any exception results in null, and that null is still submitted as the challenge
 				// answer.
-				result = cp.appAuth(parameters, owaspguid, packageFamilyName);
+				result = cp.appAuth(parameters, appId, packageFamilyName);
 				return result;
 
 			}
@@ -107,11 +107,11 @@ namespace IBM.Fenmeto
 			try
 			{
 				string packageFamilyName = Package.Current.Id.FamilyName;
-				string owaspguid = wlConfig.getAppId();
+				string appId = wlConfig.getAppId();
 				string result = null;
 
 				AuthWinRTwp.ProccessAppAuthClassWP aw = new AuthWinRTwp.ProccessAppAuthClassWP();
-				result = aw.appAuth(parameters, owaspguid, packageFamilyName);
+				result = aw.appAuth(parameters, appId, packageFamilyName);
 				return result;
 			}
 			catch (Exception)

@@ -25,8 +25,8 @@ namespace IBM.Fenmeto
         {
             // Transport failures are wrapped, so the caller always receives a
             // WLProcedureInvocationFailResponse.
-            WLProcedureInvocationFailResponse ivokeFailResponse = new WLProcedureInvocationFailResponse(response);
-            response.getOptions().getResponseListener().onFailure(ivokeFailResponse);
+            WLProcedureInvocationFailResponse invokeFailResponse = new WLProcedureInvocationFailResponse(response);
+            response.getOptions().getResponseListener().onFailure(invokeFailResponse);
         }
     }
 }

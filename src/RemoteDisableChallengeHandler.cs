@@ -16,7 +16,7 @@ namespace IBM.Fenmeto
     /// </summary>
     public class RemoteDisableChallengeHandler : WLChallengeHandler
     {
-        private static readonly String NOTIFY_MESAGE = "NOTIFY";
+        private static readonly String NOTIFY_MESSAGE = "NOTIFY";
         private static readonly String PROTOCOL_MESSAGE_TYPE = "messageType";
         private static readonly String PROTOCOL_MESSAGE_ID = "messageId";
         private static readonly String PROTOCOL_MESSAGE = "message";
@@ -86,7 +86,7 @@ namespace IBM.Fenmeto
         {
             // Any type other than NOTIFY, including a missing type, is always shown, whatever id
             // was stored before.
-            if (messageType == null || !messageType.Equals(NOTIFY_MESAGE))
+            if (messageType == null || !messageType.Equals(NOTIFY_MESSAGE))
             {
                 return true;
             }

@@ -48,7 +48,7 @@ namespace IBM.Fenmeto
         internal static readonly string BEARER = "Bearer";
         internal static readonly string OAUTH_ACCESS_TOKEN_LABEL = "com.fenmeto.oauth.accesstoken";
         internal static readonly string OAUTH_ID_TOKEN_LABEL = "com.fenmeto.oauth.idtoken";
-        internal static readonly string TOKEN_PERSISTNECE_POLICY = "com.fenmeto.oauth.token.persistence.policy";
+        internal static readonly string TOKEN_PERSISTENCE_POLICY = "com.fenmeto.oauth.token.persistence.policy";
         internal static readonly string INSTANCE_REG_PATH = "clients/instance";
         internal static readonly string OAUTH_AUTHORIZATION_PATH = "authorization";
         internal static readonly string OAUTH_TOKEN_PATH = "token";
@@ -91,7 +91,7 @@ namespace IBM.Fenmeto
             return instance;
         }
 
-        private bool shouldCallRegistrationAfterUnknowClientError = true;
+        private bool shouldCallRegistrationAfterUnknownClientError = true;
 
         private class InvokeAuthorizationRequestListener : WLResponseListener
         {
@@ -175,7 +175,7 @@ namespace IBM.Fenmeto
 
         private WLAuthorizationManager()
         {
-            string policy = WLConfig.getWLConfig().readWLPref(TOKEN_PERSISTNECE_POLICY);
+            string policy = WLConfig.getWLConfig().readWLPref(TOKEN_PERSISTENCE_POLICY);
             if (policy != null)
             {
                 // Enum.Parse throws if the stored text is not a policy name. With no stored value,
@@ -215,13 +215,13 @@ namespace IBM.Fenmeto
             if (!authorizationInProgress && (getClientId() != null))
             {
                 WLUtils.LOG("Call authorization endpoint - logout");
-                Dictionary<string, object> doa = getAuthorizationParams(realm);
+                Dictionary<string, object> authorizationParams = getAuthorizationParams(realm);
                 
                     
                 LogoutListener logoutListener = new LogoutListener(this, listener);
                 // The logout flow calls the authorization endpoint for the given realm;
                 // LogoutListener handles the response.
-                this.sendRequest(OAUTH_AUTHORIZATION_PATH, doa, null, "GET", logoutListener);
+                this.sendRequest(OAUTH_AUTHORIZATION_PATH, authorizationParams, null, "GET", logoutListener);
                 
             }
             else
@@ -250,12 +250,12 @@ namespace IBM.Fenmeto
 
         private Dictionary<string, object> getAuthorizationParams(string scope)
         {
-            Dictionary<string, object> doa = new Dictionary<string, object>();
-            doa.Add(PARAM_RESPONSE_TYPE_KEY, PARAM_CODE_VALUE);
-            doa.Add(PARAM_CLIENT_ID_KEY, getClientId());
-            doa.Add(PARAM_REDIRECT_URI_KEY, PARAM_REDIRECT_URI_VALUE);
-            doa.Add(PARAM_SCOPE_KEY, scope);
-            return doa;
+            Dictionary<string, object> authorizationParams = new Dictionary<string, object>();
+            authorizationParams.Add(PARAM_RESPONSE_TYPE_KEY, PARAM_CODE_VALUE);
+            authorizationParams.Add(PARAM_CLIENT_ID_KEY, getClientId());
+            authorizationParams.Add(PARAM_REDIRECT_URI_KEY, PARAM_REDIRECT_URI_VALUE);
+            authorizationParams.Add(PARAM_SCOPE_KEY, scope);
+            return authorizationParams;
         }
 
         private string getIdToken()
@@ -292,7 +292,7 @@ namespace IBM.Fenmeto
             if (this.persistencePolicy != policy)
             {
                 this.persistencePolicy = policy;
-                WLConfig.getWLConfig().writeWLPref(TOKEN_PERSISTNECE_POLICY, policy.ToString());
+                WLConfig.getWLConfig().writeWLPref(TOKEN_PERSISTENCE_POLICY, policy.ToString());
                 if (policy == WLAuthorizationPersistencePolicy.ALWAYS)
                 {
                     persistToken(this.accessToken, this.idToken);
@@ -449,12 +449,12 @@ namespace IBM.Fenmeto
         {
             string scope = null;
 
-            int scopebegin = authHeaderValue.IndexOf("scope=");
-            if (scopebegin >= 0)
+            int scopeBegin = authHeaderValue.IndexOf("scope=");
+            if (scopeBegin >= 0)
             {
                 // Takes everything after "scope=" to the end with quotes removed: Bearer
                 // realm="x", scope="a b" gives "a b".
-                scope = authHeaderValue.Substring(scopebegin + 6);
+                scope = authHeaderValue.Substring(scopeBegin + 6);
                 scope = scope.Replace("\"", "");
             }
 
@@ -603,10 +603,10 @@ namespace IBM.Fenmeto
         {
             // Every scope in the queue fails with the same response, the queue empties and the
             // in-progress flag is released.
-            foreach (var listeners in new List<string>(authorizationQueue.Keys))
+            foreach (var scope in new List<string>(authorizationQueue.Keys))
             {
-                List<WLResponseListener> doaListeners = authorizationQueue[listeners];
-                foreach (WLResponseListener lsn in doaListeners)
+                List<WLResponseListener> listeners = authorizationQueue[scope];
+                foreach (WLResponseListener lsn in listeners)
                 {
                     lsn.onFailure(response);
                 }
@@ -685,10 +685,10 @@ namespace IBM.Fenmeto
         {
             // Re-registration is tried only once per manager instance, because the flag is never
             // set back to true. A second unknown-client error takes the else branch.
-            if (isUnknownClientError(response) && this.shouldCallRegistrationAfterUnknowClientError)
+            if (isUnknownClientError(response) && this.shouldCallRegistrationAfterUnknownClientError)
             {
                 
-                this.shouldCallRegistrationAfterUnknowClientError = false;
+                this.shouldCallRegistrationAfterUnknownClientError = false;
                 WLUtils.LOG("Client instance registration information is incorrect, attempting to re-register client instance.");
                 this.clearRegistration();
                 OnFailureAuthorizationRequest inst = new OnFailureAuthorizationRequest(this, scope);
@@ -728,8 +728,8 @@ namespace IBM.Fenmeto
         public void onRegistrationSuccess(WLResponse response)
         { 
             string responseText = response.getResponseText();
-            JObject texttoJson = WLUtils.parseResponseTextToJSON(responseText);
-            string clientId = texttoJson.GetValue("clientId").ToString();
+            JObject responseJSON = WLUtils.parseResponseTextToJSON(responseText);
+            string clientId = responseJSON.GetValue("clientId").ToString();
             if (clientId != null)
             {
                 // The server's clientId is a three-part JWT. The real client id is the "clientId"
@@ -740,15 +740,15 @@ namespace IBM.Fenmeto
                 {
                     // DecodeFromBase64String expects standard, padded base64, so a base64url part
                     // is turned back and padded first.
-                    string tokenplId = jwtParts[1].Replace('-', '+').Replace('_', '/');
-                    while (tokenplId.Length % 4 != 0)
+                    string payloadBase64 = jwtParts[1].Replace('-', '+').Replace('_', '/');
+                    while (payloadBase64.Length % 4 != 0)
                     {
-                        tokenplId = tokenplId + "=";
+                        payloadBase64 = payloadBase64 + "=";
                     }
-                    IBuffer unprotectedBytes = CryptographicBuffer.DecodeFromBase64String(tokenplId);
-                    string clientIdClean = CryptographicBuffer.ConvertBinaryToString(BinaryStringEncoding.Utf8, unprotectedBytes);
-                    JObject tjSON = JObject.Parse(clientIdClean);
-                    this.setClientId(tjSON.GetValue("clientId").ToString());
+                    IBuffer unprotectedBytes = CryptographicBuffer.DecodeFromBase64String(payloadBase64);
+                    string payloadText = CryptographicBuffer.ConvertBinaryToString(BinaryStringEncoding.Utf8, unprotectedBytes);
+                    JObject payload = JObject.Parse(payloadText);
+                    this.setClientId(payload.GetValue("clientId").ToString());
                 }
             }
             else
@@ -768,11 +768,11 @@ namespace IBM.Fenmeto
                 JObject issuerAndSubject = new JObject();
                 issuerAndSubject.Add(PARAM_CODE_KEY, grantCode);
 
-                Dictionary<string, object> at = new Dictionary<string, object>();
-                at.Add(PARAM_CODE_KEY, grantCode);
-                at.Add(PARAM_CLIENT_ID_KEY, getClientId());
-                at.Add(PARAM_GRANT_TYPE_KEY, PARAM_AUTHORIZATION_CODE_VALUE);
-                at.Add(PARAM_REDIRECT_URI_KEY, PARAM_REDIRECT_URI_VALUE);
+                Dictionary<string, object> tokenParams = new Dictionary<string, object>();
+                tokenParams.Add(PARAM_CODE_KEY, grantCode);
+                tokenParams.Add(PARAM_CLIENT_ID_KEY, getClientId());
+                tokenParams.Add(PARAM_GRANT_TYPE_KEY, PARAM_AUTHORIZATION_CODE_VALUE);
+                tokenParams.Add(PARAM_REDIRECT_URI_KEY, PARAM_REDIRECT_URI_VALUE);
 
                 // The grant code is signed with the device key and sent in X-WL-Authenticate so
                 // the token endpoint can check it.
@@ -781,7 +781,7 @@ namespace IBM.Fenmeto
                 Dictionary<string, string> headers = new Dictionary<string, string>();
                 headers.Add(X_WL_AUTHENTICATE_HEADER, signedCsr);
 
-                this.sendRequest(OAUTH_TOKEN_PATH, at, headers, "POST", listener);
+                this.sendRequest(OAUTH_TOKEN_PATH, tokenParams, headers, "POST", listener);
             }
             catch (Exception e)
             {
@@ -1055,8 +1055,8 @@ namespace IBM.Fenmeto
             }
             else
             {
-                JObject ses = Newtonsoft.Json.Linq.JObject.Parse(WLClient.getInstance().getGlobalHeaders());
-                this.wlSessionID = (string)ses.GetValue(WL_X_SESSION_ID_HEADER);
+                JObject globalHeaders = Newtonsoft.Json.Linq.JObject.Parse(WLClient.getInstance().getGlobalHeaders());
+                this.wlSessionID = (string)globalHeaders.GetValue(WL_X_SESSION_ID_HEADER);
             }
         }
 

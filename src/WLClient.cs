@@ -414,22 +414,21 @@ namespace IBM.Fenmeto
         public string getGlobalHeaders()
         {
             // Returns "{}" when no header is set.
-            JObject jo = new JObject();
+            JObject headersJSON = new JObject();
             foreach (KeyValuePair<String, String> entry in globalHeaders)
             {
-                KeyValuePair<String, String> pair = (KeyValuePair<String, String>) entry;
-                jo.Add(pair.Key, pair.Value);
+                headersJSON.Add(entry.Key, entry.Value);
             }
-            return jo.ToString();
+            return headersJSON.ToString();
         }
 
-        public void addGlobalHeader(string headerkey, string headerValue)
+        public void addGlobalHeader(string headerKey, string headerValue)
         {
             try
             {
                 // An existing value for the same key is replaced. A null key is reported with the
                 // literal text HEADER_IS_NULL, not a looked-up message.
-                globalHeaders[headerkey] = headerValue;
+                globalHeaders[headerKey] = headerValue;
             }
             catch (ArgumentNullException e)
             {

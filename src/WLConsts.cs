@@ -206,7 +206,7 @@ namespace IBM.Fenmeto
         internal static readonly String WL_INSTANCE_ID = "WL-Instance-Id";
 
         // naming of the elements that make up the protocol
-        internal static readonly String NOTIFY_MESAGE = "NOTIFY";
+        internal static readonly String NOTIFY_MESSAGE = "NOTIFY";
 
         internal static readonly String PROTOCOL_MESSAGE_TYPE = "messageType";
 

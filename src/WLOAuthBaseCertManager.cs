@@ -80,9 +80,9 @@ namespace IBM.Fenmeto
                 jwsObj.Add(ALG, "RS256");
                 JObject key = new JObject();
                 key.Add(ALG, RSA);
-                JObject modEx = WLUtils.getModulusAndExponent((localSettings.Values[PUBLIC_KEY]).ToString());
-                string modulus = __getBase64EncodedString(((modEx["modulus"]).ToString()));
-                string exponent = __getBase64EncodedString(((modEx["exponent"]).ToString()));
+                JObject modulusAndExponent = WLUtils.getModulusAndExponent((localSettings.Values[PUBLIC_KEY]).ToString());
+                string modulus = getBase64EncodedString(((modulusAndExponent["modulus"]).ToString()));
+                string exponent = getBase64EncodedString(((modulusAndExponent["exponent"]).ToString()));
                 key.Add(MOD, modulus);
                 key.Add(EXP, exponent);
                 jwsObj.Add(JPK, key);
@@ -97,8 +97,7 @@ namespace IBM.Fenmeto
                 byte[] csrDataByteArray;
                 CryptographicBuffer.CopyToByteArray(csrData, out csrDataByteArray);
                 signature = Base64.encodeUrlSafe(csrDataByteArray);
-                String alltokenSigned = toBeSigned + "." + signature;
-                return alltokenSigned;
+                return toBeSigned + "." + signature;
             }
             catch
             {
@@ -109,7 +108,7 @@ namespace IBM.Fenmeto
         /// <summary>
         /// Only swaps to the URL-safe alphabet and keeps padding, e.g. "ab+/==" becomes "ab-_==".
         /// </summary>
-        private String __getBase64EncodedString(String data)
+        private String getBase64EncodedString(String data)
         {
             return data.Replace('+', '-').Replace('/', '_');
         }
@@ -143,16 +142,16 @@ namespace IBM.Fenmeto
 
             // Values.Add throws if the name already exists, so a stored pair must be removed with
             // clearKeyPairFromSettings before generating again.
-            __storeInAppSetting(PUBLIC_KEY, publicKeyBase64);
-            __storeInAppSetting(PRIVATE_KEY, privateKeyBase64);
+            storeInAppSetting(PUBLIC_KEY, publicKeyBase64);
+            storeInAppSetting(PRIVATE_KEY, privateKeyBase64);
         }
 
-        private void __storeInAppSetting(String name, String value)
+        private void storeInAppSetting(String name, String value)
         {
             localSettings.Values.Add(name, value);
         }
 
-        private String __getFromAppSetting(String name)
+        private String getFromAppSetting(String name)
         {
             // The cast expects a string; getPrivateKey and getPublicKey depend on a stored pair.
             return (String)localSettings.Values[name];
@@ -164,7 +163,7 @@ namespace IBM.Fenmeto
          */
         protected IBuffer getPrivateKey()
         {
-            String privateKey = __getFromAppSetting(PRIVATE_KEY);
+            String privateKey = getFromAppSetting(PRIVATE_KEY);
             var key = CryptographicBuffer.DecodeFromBase64String(privateKey);
             return key;
         }
@@ -175,7 +174,7 @@ namespace IBM.Fenmeto
          */
         protected IBuffer getPublicKey()
         {
-            String publicKey = __getFromAppSetting(PUBLIC_KEY);
+            String publicKey = getFromAppSetting(PUBLIC_KEY);
             var key = CryptographicBuffer.DecodeFromBase64String(publicKey);
             return key;
         }

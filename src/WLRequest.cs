@@ -813,7 +813,7 @@ namespace IBM.Fenmeto
             if (wlAnswers.Count == 0)
                 return;
 
-            JObject expetedAnswersJSON = new JObject();
+            JObject expectedAnswersJSON = new JObject();
 
             // construct answer string from dictionary
             foreach (KeyValuePair<String, Object> entry in wlAnswers)
@@ -828,7 +828,7 @@ namespace IBM.Fenmeto
 
                 try
                 {
-                    expetedAnswersJSON.Add(key, JToken.FromObject(value));
+                    expectedAnswersJSON.Add(key, JToken.FromObject(value));
                 }
                 catch (JsonReaderException e)
                 {
@@ -841,7 +841,7 @@ namespace IBM.Fenmeto
             
             // All answers go as one compact JSON object keyed by realm, for example
             // {"realmA":{...},"realmB":"token"}.
-            postRequest.Headers[WLConsts.AUTHORIZATION] = expetedAnswersJSON.ToString(Newtonsoft.Json.Formatting.None);
+            postRequest.Headers[WLConsts.AUTHORIZATION] = expectedAnswersJSON.ToString(Newtonsoft.Json.Formatting.None);
             
 
             // Clearing here means each answer is sent only once. A new challenge must register its

@@ -81,14 +81,14 @@ namespace IBM.Fenmeto
 				// plain string.
 				if (response.Content.Headers.ContentEncoding != null && response.Content.Headers.ContentEncoding.Count > 0 && response.Content.Headers.ContentEncoding.Contains(WLConsts.WL_GZIP_HDR))
 				{
-					var aux = response.Content.ReadAsStreamAsync().ContinueWith(t =>
+					var decompression = response.Content.ReadAsStreamAsync().ContinueWith(t =>
 					{
 						var stream = t.Result;
 						Stream str = new GZipStream(stream, CompressionMode.Decompress);
 						responseBody = new StreamReader(str).ReadToEnd();
 
 					});
-					aux.Wait();
+					decompression.Wait();
 				}
 				else
 				{

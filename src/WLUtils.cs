@@ -19,12 +19,12 @@ namespace IBM.Fenmeto
         /// Only values are URL-encoded; keys are added as they are. Example: {a: "x y", b: "1"}
         /// gives "a=x+y&amp;b=1" when AMPERSAND and EQUALS are "&amp;" and "=".
         /// </summary>
-        internal static string UrlEncode(Dictionary<string, string> parms)
+        internal static string UrlEncode(Dictionary<string, string> parameters)
         {
             string str = "";
             bool firstParam = true;
 
-            foreach (KeyValuePair<string, string> item in parms)
+            foreach (KeyValuePair<string, string> item in parameters)
             {
                 KeyValuePair<string, string> param = item;
                 if (!firstParam)
@@ -132,7 +132,7 @@ namespace IBM.Fenmeto
 
         private static JObject internalGetModulusAndExponent(byte[] key)
         {
-            JObject ov = new JObject();
+            JObject modulusAndExponent = new JObject();
             MemoryStream m = new MemoryStream(key);
             BinaryReader r = new BinaryReader(m);
             // Reads a DER public key wrapper: outer SEQUENCE, algorithm SEQUENCE, OID, then a BIT
@@ -142,10 +142,10 @@ namespace IBM.Fenmeto
                 ReadASNLength(r);
             }
 
-            int modulusLen = 0;
+            int algorithmLength = 0;
             if (r.ReadByte() == 0x30)
             {
-                modulusLen = ReadASNLength(r);
+                algorithmLength = ReadASNLength(r);
             }
 
             if (r.ReadByte() == 0x06)
@@ -153,10 +153,10 @@ namespace IBM.Fenmeto
                 int OIDLength = ReadASNLength(r);
                 byte[] fullOID = new byte[OIDLength];
                 r.Read(fullOID, 0, fullOID.Length);
-                // modulusLen holds the algorithm SEQUENCE length; subtracting the OID tag byte,
+                // algorithmLength holds the algorithm SEQUENCE length; subtracting the OID tag byte,
                 // its length byte and its content skips the rest of that sequence, which assumes a
                 // one-byte OID length.
-                int remainingOIDBytes = modulusLen - 2 - fullOID.Length;
+                int remainingOIDBytes = algorithmLength - 2 - fullOID.Length;
                 r.ReadBytes(remainingOIDBytes);
             }
 
@@ -181,7 +181,7 @@ namespace IBM.Fenmeto
                         {
                             byte[] mod = new byte[modulus.Length - 1];
                             Array.Copy(modulus, 1, mod, 0, modulus.Length - 1);
-                            ov.Add("modulus", Convert.ToBase64String(mod));
+                            modulusAndExponent.Add("modulus", Convert.ToBase64String(mod));
                         }
 
                         if (r.ReadByte() == 0x02)
@@ -189,13 +189,13 @@ namespace IBM.Fenmeto
                             int expLength = ReadASNLength(r);
                             byte[] exponent = new byte[expLength];
                             r.Read(exponent, 0, exponent.Length);
-                            ov.Add("exponent", Convert.ToBase64String(exponent));
+                            modulusAndExponent.Add("exponent", Convert.ToBase64String(exponent));
                         }
                     }
                 }
             }
 
-            return ov;
+            return modulusAndExponent;
         }
 
         private static int ReadASNLength(BinaryReader reader)

@@ -268,8 +268,8 @@ namespace IBM.Fenmeto
         {
             if (string.IsNullOrEmpty(alias))
             {
-                string msg2 = msg.getMessage("WL_SUBSCRIBE_ALIAS_NULL", new string[] { alias });
-                throw new FenmetoException(msg2);
+                string errorMessage = msg.getMessage("WL_SUBSCRIBE_ALIAS_NULL", new string[] { alias });
+                throw new FenmetoException(errorMessage);
             }
 
             // When this returns false, the respListener is never called, so the caller gets no
@@ -318,8 +318,8 @@ namespace IBM.Fenmeto
         {
             if (string.IsNullOrEmpty(tagName))
             {
-                string msg2 = msg.getMessage("WL_SUBSCRIBE_TAG_NULL", new string[] { tagName });
-                throw new FenmetoException(msg2);
+                string errorMessage = msg.getMessage("WL_SUBSCRIBE_TAG_NULL", new string[] { tagName });
+                throw new FenmetoException(errorMessage);
             }
 
             // Tag subscription needs no registered event source, only the confirmed token.
@@ -378,8 +378,8 @@ namespace IBM.Fenmeto
         {
             if (string.IsNullOrEmpty(alias))
             {
-                string msg2 = msg.getMessage("WL_SUBSCRIBE_ALIAS_NULL", new string[] { alias });
-                throw new FenmetoException(msg2);
+                string errorMessage = msg.getMessage("WL_SUBSCRIBE_ALIAS_NULL", new string[] { alias });
+                throw new FenmetoException(errorMessage);
             }
 
             RegisteredEventSource EventSourceObj = null;
@@ -426,8 +426,8 @@ namespace IBM.Fenmeto
             // Tag unsubscription skips the token readiness check that subscribeTag applies.
             if (string.IsNullOrEmpty(tagName))
             {
-                string msg2 = msg.getMessage("WL_SUBSCRIBE_TAG_NULL", new string[] { tagName });
-                throw new FenmetoException(msg2);
+                string errorMessage = msg.getMessage("WL_SUBSCRIBE_TAG_NULL", new string[] { tagName });
+                throw new FenmetoException(errorMessage);
             }
 
             WLRequestOptions reqOptions = new WLRequestOptions();
@@ -768,7 +768,7 @@ namespace IBM.Fenmeto
 
             public override void onSuccess(WLResponse response)
             {
-                bool issuccessfull = true;
+                bool isSuccessful = true;
                 WLClient client = WLClient.getInstance();
                 WLPush push = client.getPush();
                 // The alias is removed locally before isSuccessful is checked, so a server-side
@@ -777,8 +777,8 @@ namespace IBM.Fenmeto
 
                 JObject responseJSON = response.getResponseJSON();
                 // The explicit cast throws if isSuccessful is missing from the response.
-                issuccessfull = (bool)responseJSON.GetValue("isSuccessful");
-                if (!issuccessfull)
+                isSuccessful = (bool)responseJSON.GetValue("isSuccessful");
+                if (!isSuccessful)
                 {
                     // A reply the server marks as unsuccessful arrives on the success path; it is
                     // passed to the caller as a failure.
@@ -799,14 +799,14 @@ namespace IBM.Fenmeto
 
             public override void onSuccess(WLResponse response)
             {
-                bool issuccessfull = true;
+                bool isSuccessful = true;
                 WLClient client = WLClient.getInstance();
                 WLPush push = client.getPush();
                 push.removeSubscribedTag(this.tag);
 
                 JObject responseJSON = response.getResponseJSON();
-                issuccessfull = (bool)responseJSON.GetValue("isSuccessful");
-                if (!issuccessfull)
+                isSuccessful = (bool)responseJSON.GetValue("isSuccessful");
+                if (!isSuccessful)
                 {
                     onFailure(new WLFailResponse(response));
                     return;
