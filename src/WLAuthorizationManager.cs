@@ -347,7 +347,7 @@ namespace IBM.Fenmeto
                 this.invokeAuthorizationRequest(scope);
                 return;
             }
-            // Without a client id, the device registers first. InovkeRegistrationRequestListner
+            // Without a client id, the device registers first. InvokeRegistrationRequestListener
             // then queues the listener and starts authorization.
             invokeInstanceRegistrationRequest(scope, listener);
         }
@@ -477,7 +477,7 @@ namespace IBM.Fenmeto
 
         private void invokeInstanceRegistrationRequest(string scope, WLResponseListener listener)
         {
-            InovkeRegistrationRequestListner instanceRegListener = new InovkeRegistrationRequestListner(this, scope, listener);
+            InvokeRegistrationRequestListener instanceRegListener = new InvokeRegistrationRequestListener(this, scope, listener);
             invokeInstanceRegistrationRequest(instanceRegListener);
         }
 
@@ -530,7 +530,7 @@ namespace IBM.Fenmeto
                 listener.onSuccess(clientInstance);
                 return;
             }
-            InstatnceRegistrationRequestListener instanceRegListener = new InstatnceRegistrationRequestListener(this, listener);
+            InstanceRegistrationRequestListener instanceRegListener = new InstanceRegistrationRequestListener(this, listener);
             invokeInstanceRegistrationRequest(instanceRegListener);
         }
 
@@ -547,12 +547,12 @@ namespace IBM.Fenmeto
             try
             {
                 Dictionary<string, object> issuerAndSubject = getInstance().getCSRValue();
-                sendRequest(INSTANCE_REG_PATH, issuerAndSubject, null, "POST", new RegistrationResponselistener(this, listener));
+                sendRequest(INSTANCE_REG_PATH, issuerAndSubject, null, "POST", new RegistrationResponseListener(this, listener));
             }
             catch (Exception e)
             {
                 WLUtils.LOG("invokeInstanceRegistrationRequest Exception " + e.StackTrace);
-                new RegistrationResponselistener(this, listener).onFailure(new WLFailResponse(WLErrorCode.AUTHORIZATION_FAILURE, e.Message, null));
+                new RegistrationResponseListener(this, listener).onFailure(new WLFailResponse(WLErrorCode.AUTHORIZATION_FAILURE, e.Message, null));
             }
         }
 
@@ -930,7 +930,7 @@ namespace IBM.Fenmeto
 
             options.setResponseListener(responseListener);
 
-            IBM.Fenmeto.WLRequestListener l = new RequestListner(responseListener);
+            IBM.Fenmeto.WLRequestListener l = new RequestListener(responseListener);
 
             WLRequest request;
             // Before a client id exists, requests go through the instance-registration request
@@ -1103,13 +1103,13 @@ namespace IBM.Fenmeto
             }
         }
 
-        public class InovkeRegistrationRequestListner : WLResponseListener
+        public class InvokeRegistrationRequestListener : WLResponseListener
         {
             private string scope; 
             private WLResponseListener listener; 
             private WLAuthorizationManager instance;
 
-            public InovkeRegistrationRequestListner(WLAuthorizationManager instance, string scope, WLResponseListener listener) 
+            public InvokeRegistrationRequestListener(WLAuthorizationManager instance, string scope, WLResponseListener listener) 
             {
                 this.instance = instance; 
                 this.scope = scope;
@@ -1130,12 +1130,12 @@ namespace IBM.Fenmeto
             }
         }
 
-        public class InstatnceRegistrationRequestListener : WLResponseListener
+        public class InstanceRegistrationRequestListener : WLResponseListener
         {
             private WLClientInstanceIdListener listener;
             private WLAuthorizationManager instance;
 
-            public InstatnceRegistrationRequestListener(WLAuthorizationManager instance, WLClientInstanceIdListener listener) 
+            public InstanceRegistrationRequestListener(WLAuthorizationManager instance, WLClientInstanceIdListener listener) 
             {
                 this.instance = instance; 
                 this.listener = listener;
@@ -1151,12 +1151,12 @@ namespace IBM.Fenmeto
             }
         }
 
-        public class RegistrationResponselistener : WLResponseListener
+        public class RegistrationResponseListener : WLResponseListener
         {
             
             WLAuthorizationManager mgr_Parent;
             WLResponseListener lstnr;
-            public RegistrationResponselistener(WLAuthorizationManager parent, WLResponseListener listener)
+            public RegistrationResponseListener(WLAuthorizationManager parent, WLResponseListener listener)
             {
                 mgr_Parent = parent;
                 lstnr = listener;
@@ -1231,10 +1231,10 @@ namespace IBM.Fenmeto
             }
         }
 
-        private class RequestListner : WLRequestListener
+        private class RequestListener : WLRequestListener
         {
             private WLResponseListener resLisner;
-            public RequestListner(WLResponseListener responseListener)
+            public RequestListener(WLResponseListener responseListener)
             {
                 this.resLisner = responseListener;
             }

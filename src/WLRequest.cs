@@ -67,11 +67,11 @@ namespace IBM.Fenmeto
         }
 
 
-        public class WLClientInstanceIdListenerOne:WLClientInstanceIdListener
+        public class OpenRequestStreamListener:WLClientInstanceIdListener
         {
             HttpWebRequest request;
             WLRequest parentObject;
-            public WLClientInstanceIdListenerOne(WLRequest parent,HttpWebRequest request)
+            public OpenRequestStreamListener(WLRequest parent,HttpWebRequest request)
             {
                 this.request = request;
                 this.parentObject = parent;
@@ -91,13 +91,13 @@ namespace IBM.Fenmeto
 
         }
 
-        public class WLClientInstanceIdListenerTwo : WLClientInstanceIdListener
+        public class AddClientIdHeadersListener : WLClientInstanceIdListener
         {
             HttpWebRequest request;
             WLRequest parentObject;
             WLClientInstanceIdListener listener;
 
-            public WLClientInstanceIdListenerTwo(WLRequest parent, HttpWebRequest request, WLClientInstanceIdListener listener)
+            public AddClientIdHeadersListener(WLRequest parent, HttpWebRequest request, WLClientInstanceIdListener listener)
             {
                 this.request = request;
                 this.parentObject = parent;
@@ -201,11 +201,11 @@ namespace IBM.Fenmeto
                 String cookies = WLClient.getInstance().getCookies();
                 if (!cookies.Equals(""))
                     postRequest.Headers[WLConsts.COOKIE] = WLClient.getInstance().getCookies();
-                // Listener Two sets the client-id headers first and only then calls listener One,
-                // which opens the request stream. Headers cannot be changed once the stream is
+                // AddClientIdHeadersListener sets the client-id headers first and only then calls
+                // OpenRequestStreamListener, which opens the request stream. Headers cannot be changed once the stream is
                 // open, so this order must be kept.
-                WLClientInstanceIdListenerOne idListenerOne = new WLClientInstanceIdListenerOne(this, postRequest);
-                addClientInstanceHeader(postRequest, idListenerOne);
+                OpenRequestStreamListener openRequestStreamListener = new OpenRequestStreamListener(this, postRequest);
+                addClientInstanceHeader(postRequest, openRequestStreamListener);
             }
             catch (Exception e)
             {
@@ -216,8 +216,8 @@ namespace IBM.Fenmeto
         protected virtual void addClientInstanceHeader(HttpWebRequest request, WLClientInstanceIdListener listener)
         {
             
-            WLClientInstanceIdListenerTwo idListenerTwo = new WLClientInstanceIdListenerTwo(this, request, listener);
-            WLAuthorizationManager.getInstance().getclientInstanceIdHeader(idListenerTwo);
+            AddClientIdHeadersListener addClientIdHeadersListener = new AddClientIdHeadersListener(this, request, listener);
+            WLAuthorizationManager.getInstance().getclientInstanceIdHeader(addClientIdHeadersListener);
            
         }
 

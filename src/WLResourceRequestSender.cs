@@ -123,7 +123,7 @@ namespace IBM.Fenmeto
 						String scope = WLAuthorizationManager.getInstance().getAuthorizationScope(challengeResponseHeaderValue);
 						// The listener carries the request state so the request can be resent with
 						// attempt + 1 once a header has been obtained.
-						WLAuthorizationManager.getInstance().obtainAuthorizationHeader(scope, new ObtainAuthorizationHeaderListener1(request, url, handler, method, contentType, listener, requestBody, attempt));
+						WLAuthorizationManager.getInstance().obtainAuthorizationHeader(scope, new ObtainAuthorizationHeaderListener(request, url, handler, method, contentType, listener, requestBody, attempt));
 					}
 					else
 					{
@@ -148,7 +148,7 @@ namespace IBM.Fenmeto
 
 		}
 
-		public class ObtainAuthorizationHeaderListener1 : WLResponseListener
+		public class ObtainAuthorizationHeaderListener : WLResponseListener
 		{
 			private Uri uri;
 			private WLHttpResponseListener listener;
@@ -159,7 +159,7 @@ namespace IBM.Fenmeto
 			private HttpClientHandler handler;
 			private HttpClient request;
 
-			public ObtainAuthorizationHeaderListener1(HttpClient request, Uri uri, HttpClientHandler handler, String method, String contentType, WLHttpResponseListener listener, byte[] requestBody, int attempt)
+			public ObtainAuthorizationHeaderListener(HttpClient request, Uri uri, HttpClientHandler handler, String method, String contentType, WLHttpResponseListener listener, byte[] requestBody, int attempt)
 			{
 				this.uri = uri;
 				this.listener = listener;
