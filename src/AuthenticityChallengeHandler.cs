@@ -86,13 +86,10 @@ namespace IBM.Fenmeto
 			{
 				string packageFamilyName = Package.Current.Id.FamilyName;
 				string appId = wlConfig.getAppId();
-				string result = null;
-
 				ProccessAppAuthClass cp = new ProccessAppAuthClass();
 				// Any exception results in null, and that null is still submitted as the challenge
 				// answer.
-				result = cp.appAuth(parameters, appId, packageFamilyName);
-				return result;
+				return cp.appAuth(parameters, appId, packageFamilyName);
 
 			}
 			catch (Exception)
@@ -108,11 +105,8 @@ namespace IBM.Fenmeto
 			{
 				string packageFamilyName = Package.Current.Id.FamilyName;
 				string appId = wlConfig.getAppId();
-				string result = null;
-
 				AuthWinRTwp.ProccessAppAuthClassWP aw = new AuthWinRTwp.ProccessAppAuthClassWP();
-				result = aw.appAuth(parameters, appId, packageFamilyName);
-				return result;
+				return aw.appAuth(parameters, appId, packageFamilyName);
 			}
 			catch (Exception)
 			{

@@ -438,11 +438,7 @@ namespace IBM.Fenmeto
 
         public string getAuthorizationScope(HttpWebResponse response)
         {
-            string scope = null;
-            string headers = getAuthenticationHeaders(response);
-
-            scope = getAuthorizationScope(headers);
-            return scope;
+            return getAuthorizationScope(getAuthenticationHeaders(response));
         }
 
         public string getAuthorizationScope(string authHeaderValue)

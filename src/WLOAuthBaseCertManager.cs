@@ -72,31 +72,28 @@ namespace IBM.Fenmeto
             try
             {
                 UTF8Encoding encoding = new UTF8Encoding();
-                String csrStr = "";
-                String jws="";
                 JObject jwsObj = new JObject();
                 // "RS256" must match the RsaSignPkcs1Sha256 algorithm used in signCsrData; change
                 // both together.
                 jwsObj.Add(ALG, "RS256");
                 JObject key = new JObject();
                 key.Add(ALG, RSA);
-                JObject modulusAndExponent = WLUtils.getModulusAndExponent((localSettings.Values[PUBLIC_KEY]).ToString());
-                string modulus = getBase64EncodedString(((modulusAndExponent["modulus"]).ToString()));
-                string exponent = getBase64EncodedString(((modulusAndExponent["exponent"]).ToString()));
+                JObject modulusAndExponent = WLUtils.getModulusAndExponent(localSettings.Values[PUBLIC_KEY].ToString());
+                string modulus = getBase64EncodedString(modulusAndExponent["modulus"].ToString());
+                string exponent = getBase64EncodedString(modulusAndExponent["exponent"].ToString());
                 key.Add(MOD, modulus);
                 key.Add(EXP, exponent);
                 jwsObj.Add(JPK, key);
                 // The signature covers these exact serialized strings, so any change in JSON
                 // formatting changes the bytes that are verified.
-                jws = jwsObj.ToString();
+                String jws = jwsObj.ToString();
                 String csrJsonStr = csrJson.ToString();
                 String toBeSigned = Base64.encodeUrlSafe(encoding.GetBytes(jws)) + "."
                         + Base64.encodeUrlSafe(encoding.GetBytes(csrJsonStr));
-                String signature = null;
                 var csrData = signCsrData(toBeSigned, getPrivateKey());
                 byte[] csrDataByteArray;
                 CryptographicBuffer.CopyToByteArray(csrData, out csrDataByteArray);
-                signature = Base64.encodeUrlSafe(csrDataByteArray);
+                String signature = Base64.encodeUrlSafe(csrDataByteArray);
                 return toBeSigned + "." + signature;
             }
             catch
