@@ -129,8 +129,7 @@ namespace IBM.Fenmeto
                 {
                     foreach ( KeyValuePair<String,String> entry in requestHeaders )
                      {
-                         KeyValuePair<String,String> pair = (KeyValuePair<String,String>)entry;
-                         request.Headers[pair.Key] = pair.Value;
+                         request.Headers[entry.Key] = entry.Value;
                          
                      }
                 }
@@ -170,12 +169,11 @@ namespace IBM.Fenmeto
             StringBuilder sb = new StringBuilder();
             foreach (KeyValuePair<String, String> entry in requestParameters)
             {
-                KeyValuePair<String, String> pair = (KeyValuePair<String, String>)entry;
                 if (sb.Length > 0)
                 {
                     sb.Append("&");
                 }
-                sb.Append(pair.Key).Append("=").Append(pair.Value);
+                sb.Append(entry.Key).Append("=").Append(entry.Value);
             }
             WLUtils.LOG("Query string is " + sb.ToString());
             return sb.ToString();

@@ -375,10 +375,9 @@ namespace IBM.Fenmeto
             foreach (KeyValuePair<String, BaseChallengeHandler<JObject>> entry in challengeHandlerMap)
             {
                 
-                KeyValuePair<String, BaseChallengeHandler<JObject>> pair = entry;
-                if (pair.Value.GetType().GetTypeInfo().IsSubclassOf(typeof(ChallengeHandler)))
+                if (entry.Value.GetType().GetTypeInfo().IsSubclassOf(typeof(ChallengeHandler)))
                 {
-                    ChallengeHandler handler = (ChallengeHandler)pair.Value;
+                    ChallengeHandler handler = (ChallengeHandler)entry.Value;
                     if (handler.isCustomResponse(response))
                     {
                         return handler;
@@ -393,10 +392,9 @@ namespace IBM.Fenmeto
         {
             foreach (KeyValuePair<String, String> entry in globalHeaders)
             {
-                KeyValuePair<string, string> pair = (KeyValuePair<string, string>)entry;
                 // DefaultRequestHeaders.Add appends to an existing value for the name. The indexer
                 // in addGlobalHeadersToRequest replaces it instead.
-                request.DefaultRequestHeaders.Add(pair.Key, pair.Value);
+                request.DefaultRequestHeaders.Add(entry.Key, entry.Value);
                 
             }
         }
@@ -453,9 +451,8 @@ namespace IBM.Fenmeto
         {
             foreach (KeyValuePair<String, String> entry in globalHeaders)
             {
-                KeyValuePair<String, String> pair = (KeyValuePair<String, String>)entry;
                 // Replaces any header of the same name already on the request.
-                request.Headers[pair.Key] = pair.Value;
+                request.Headers[entry.Key] = entry.Value;
             }
 
         }

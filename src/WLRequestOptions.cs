@@ -97,8 +97,7 @@ namespace IBM.Fenmeto
             // before it.
             foreach (KeyValuePair<String, String> entry in parameters)
             {
-                KeyValuePair<String, String> pair = (KeyValuePair<String, String>)entry;
-                this.parameters.Add(pair.Key, pair.Value);
+                this.parameters.Add(entry.Key, entry.Value);
             }
             
         }

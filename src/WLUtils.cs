@@ -26,7 +26,6 @@ namespace IBM.Fenmeto
 
             foreach (KeyValuePair<string, string> item in parameters)
             {
-                KeyValuePair<string, string> param = item;
                 if (!firstParam)
                 {
                     str += WLConsts.AMPERSAND;
@@ -36,7 +35,7 @@ namespace IBM.Fenmeto
                     firstParam = false;
                 }
 
-                str = str + param.Key + WLConsts.EQUALS + System.Net.WebUtility.UrlEncode(param.Value);
+                str = str + item.Key + WLConsts.EQUALS + System.Net.WebUtility.UrlEncode(item.Value);
             }
 
             return str;
