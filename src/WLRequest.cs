@@ -125,9 +125,6 @@ namespace IBM.Fenmeto
                                         
         private void sendAuthorizationRequest()
         {
-            var clientId = WLAuthorizationManager.getInstance().getClientId();
-            var uri = new Uri(requestURL);
-
             HttpClient postRequest = new HttpClient(new HttpClientHandler
                 {
                     AllowAutoRedirect = false,
@@ -200,7 +197,7 @@ namespace IBM.Fenmeto
 
                 String cookies = WLClient.getInstance().getCookies();
                 if (!cookies.Equals(""))
-                    postRequest.Headers[WLConsts.COOKIE] = WLClient.getInstance().getCookies();
+                    postRequest.Headers[WLConsts.COOKIE] = cookies;
                 // AddClientIdHeadersListener sets the client-id headers first and only then calls
                 // OpenRequestStreamListener, which opens the request stream. Headers cannot be changed once the stream is
                 // open, so this order must be kept.
@@ -258,9 +255,7 @@ namespace IBM.Fenmeto
 
             try
             {
-                HttpWebResponse response = null;
-
-                response = (HttpWebResponse)postRequest.EndGetResponse(asyncResult);
+                HttpWebResponse response = (HttpWebResponse)postRequest.EndGetResponse(asyncResult);
                 processSuccessResponse(response);                
 
             }
@@ -691,7 +686,6 @@ namespace IBM.Fenmeto
             {
                 // this json is sent to the WL Server in the REQUEST Header
                 JObject doc = new JObject();
-                JTokenWriter writer = new JTokenWriter();
 
                 EasClientDeviceInformation device = new EasClientDeviceInformation();
                 String model = device.FriendlyName;
@@ -1018,16 +1012,8 @@ namespace IBM.Fenmeto
 
             try
             {
-                Boolean win8 = !WLUtils.isWindowsPhone();
-                if (win8)
-                {
-                    response = (HttpWebResponse)(postRequest.EndGetResponse(asyncResult));
-                }
-                else
-                {
-                    // The response is disposed below, after processCustomResponse has read it.
-                    response = (HttpWebResponse)(postRequest.EndGetResponse(asyncResult));
-                }
+                // The response is disposed below, after processCustomResponse has read it.
+                response = (HttpWebResponse)postRequest.EndGetResponse(asyncResult);
 
                 this.processCustomResponse(response, this.customResponseListener);
                 response.Dispose();
