@@ -127,7 +127,7 @@ namespace IBM.Fenmeto
         {
             // Throws KeyNotFoundException if the alias was never registered, so callers must only
             // pass aliases present in registeredEventSources.
-            RegisteredEventSource resource = registeredEventSources[alias]; ;
+            RegisteredEventSource resource = registeredEventSources[alias];
             string currentEventSource = resource.eventSource;
             string currentAdapterName = resource.adapter;
 
@@ -382,12 +382,12 @@ namespace IBM.Fenmeto
                 throw new FenmetoException(errorMessage);
             }
 
-            RegisteredEventSource EventSourceObj = null;
+            RegisteredEventSource eventSourceObj = null;
             if (registeredEventSources != null)
             {
                 if (registeredEventSources.ContainsKey(alias))
                 {
-                    EventSourceObj = registeredEventSources[alias];
+                    eventSourceObj = registeredEventSources[alias];
                 }
                 else
                 {
@@ -408,8 +408,8 @@ namespace IBM.Fenmeto
 
             WLRequestOptions reqOptions = new WLRequestOptions();
             reqOptions.addParameter("alias", alias);
-            reqOptions.addParameter("adapter", EventSourceObj.adapter);
-            reqOptions.addParameter("eventSource", EventSourceObj.eventSource);
+            reqOptions.addParameter("adapter", eventSourceObj.adapter);
+            reqOptions.addParameter("eventSource", eventSourceObj.eventSource);
             if (this.getAppUserId() != null)
                 reqOptions.addParameter("appUserId", this.getAppUserId());
 
@@ -768,7 +768,6 @@ namespace IBM.Fenmeto
 
             public override void onSuccess(WLResponse response)
             {
-                bool isSuccessful = true;
                 WLClient client = WLClient.getInstance();
                 WLPush push = client.getPush();
                 // The alias is removed locally before isSuccessful is checked, so a server-side
@@ -777,7 +776,7 @@ namespace IBM.Fenmeto
 
                 JObject responseJSON = response.getResponseJSON();
                 // The explicit cast throws if isSuccessful is missing from the response.
-                isSuccessful = (bool)responseJSON.GetValue("isSuccessful");
+                bool isSuccessful = (bool)responseJSON.GetValue("isSuccessful");
                 if (!isSuccessful)
                 {
                     // A reply the server marks as unsuccessful arrives on the success path; it is
@@ -799,13 +798,12 @@ namespace IBM.Fenmeto
 
             public override void onSuccess(WLResponse response)
             {
-                bool isSuccessful = true;
                 WLClient client = WLClient.getInstance();
                 WLPush push = client.getPush();
                 push.removeSubscribedTag(this.tag);
 
                 JObject responseJSON = response.getResponseJSON();
-                isSuccessful = (bool)responseJSON.GetValue("isSuccessful");
+                bool isSuccessful = (bool)responseJSON.GetValue("isSuccessful");
                 if (!isSuccessful)
                 {
                     onFailure(new WLFailResponse(response));
