@@ -16,7 +16,6 @@ namespace IBM.Fenmeto
 	public class WLResourceRequestSender
 	{
 		private static WLResourceRequestSender wlResourceRequestSender = null;
-		private int attempt;
 		private static int MAX_RETRY_COUNT = 3;
 
 		public static WLResourceRequestSender getInstance()
@@ -38,13 +37,11 @@ namespace IBM.Fenmeto
 			// The client's cookie string is split on ';', and each piece is set as a cookie for
 			// the request URL in this instance's handler.
 			string currentSetCookie = WLClient.getInstance().getCookies();
-			string[] headers = currentSetCookie.Split(';');
-			CookieContainer cookieContainer = WLCookieManager.cookieContainer;
-			CookieCollection cookieCollection = cookieContainer.GetCookies(new Uri(WLConfig.getWLConfig().getAppURL()));
+			string[] cookies = currentSetCookie.Split(';');
 
-			foreach (var header in headers)
+			foreach (var cookie in cookies)
 			{
-				handler.CookieContainer.SetCookies(url, header);
+				handler.CookieContainer.SetCookies(url, cookie);
 			}
 
 			// A cached authorization header is added before sending so that a known scope can
@@ -60,7 +57,7 @@ namespace IBM.Fenmeto
 			{
 				// GET sends no body. Every other method sends the body's bytes with the stored
 				// media type, if there is one.
-				if (method.ToString().ToUpper().Equals("GET"))
+				if (method.ToUpper().Equals("GET"))
 				{
 					response = await request.GetAsync(url);
 				}
