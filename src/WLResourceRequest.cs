@@ -279,17 +279,16 @@ namespace IBM.Fenmeto
 		//Returns all the header names as string array declared in your HttpRequestHeader file
 		public String[] getHeaderNames()
 		{
-			HttpRequestHeaders lhHeaders = request.DefaultRequestHeaders;
-			IEnumerator<KeyValuePair<String, IEnumerable<String>>> iterator = lhHeaders.GetEnumerator();
+			HttpRequestHeaders headers = request.DefaultRequestHeaders;
+			IEnumerator<KeyValuePair<String, IEnumerable<String>>> iterator = headers.GetEnumerator();
 
 			// The array is sized from a full count taken before iterating, so it holds exactly one
 			// slot per header name.
-			String[] requestKeys = new String[lhHeaders.Count()];
+			String[] requestKeys = new String[headers.Count()];
 			int i = 0;
 			while (iterator.MoveNext())
 			{
-				KeyValuePair<String, IEnumerable<String>> item = (KeyValuePair<String, IEnumerable<String>>)iterator.Current;
-				requestKeys[i++] = new string(item.Key.ToCharArray());
+				requestKeys[i++] = iterator.Current.Key;
 			}
 			return requestKeys;
 		}
@@ -327,11 +326,11 @@ namespace IBM.Fenmeto
 		//Returns a named header
 		public string getHeaders(string headerName)
 		{
-			HttpRequestHeaders lhHeader = request.DefaultRequestHeaders;
-			IEnumerator<KeyValuePair<String, IEnumerable<String>>> iterator = lhHeader.GetEnumerator();
+			HttpRequestHeaders headers = request.DefaultRequestHeaders;
+			IEnumerator<KeyValuePair<String, IEnumerable<String>>> iterator = headers.GetEnumerator();
 			while (iterator.MoveNext())
 			{
-				KeyValuePair<String, IEnumerable<String>> item = (KeyValuePair<String, IEnumerable<String>>)iterator.Current;
+				KeyValuePair<String, IEnumerable<String>> item = iterator.Current;
 				// The name comparison is ordinal and case-sensitive.
 				if (item.Key.Equals(headerName))
 				{
@@ -564,7 +563,7 @@ namespace IBM.Fenmeto
 		{
 			// Any URL without "://" is treated as relative and appended to the root URL by plain
 			// concatenation. The '/' between them must come from one of the two strings.
-			if (!urlStr.ToString().Contains("://")) // Checking whether the url is absolute or relative
+			if (!urlStr.Contains("://")) // Checking whether the url is absolute or relative
 			{
 				// Send the request to url, whilst  query parameters are extracted eg. http://host:80/url"
 				try
@@ -582,7 +581,7 @@ namespace IBM.Fenmeto
 			}
 		}
 
-		private bool UrlContiansQueryParams()
+		private bool UrlContainsQueryParams()
 		{
 			return url.ToString().Contains("?");
 		}
