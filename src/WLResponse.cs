@@ -131,9 +131,9 @@ namespace IBM.Fenmeto
             //When the Response was compressed with gzip decompress
             if (webResponse.Headers[WLConsts.WL_CONTENT_ENCODING_HDR] != null && webResponse.Headers[WLConsts.WL_CONTENT_ENCODING_HDR].ToLower().Equals(WLConsts.WL_GZIP_HDR))
             {
-                Stream mautilusStream = new GZipStream(stream, CompressionMode.Decompress);
-                this.responseText = new StreamReader(mautilusStream).ReadToEnd();
-                mautilusStream.Dispose();
+                Stream gzipStream = new GZipStream(stream, CompressionMode.Decompress);
+                this.responseText = new StreamReader(gzipStream).ReadToEnd();
+                gzipStream.Dispose();
 
             }
             else
@@ -285,9 +285,9 @@ namespace IBM.Fenmeto
         {
             if (this.headers != null)
             {
-                string[] headers = this.headers.AllKeys;
+                string[] headerNames = this.headers.AllKeys;
                 // Header names are compared without regard to case, as HTTP does.
-                bool exists = headers.Contains(headerName, StringComparer.OrdinalIgnoreCase);
+                bool exists = headerNames.Contains(headerName, StringComparer.OrdinalIgnoreCase);
                 if (!exists) {
                     return null;
                 }
