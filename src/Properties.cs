@@ -98,19 +98,16 @@ namespace IBM.Fenmeto
         /// <exception cref="FenmetoException">WLCLIENT_PARSE_ERROR</exception>
         internal async Task<Dictionary<string,string>> loadProperties(string filename)
         {
-            int pos = 0;
             Dictionary<String, String> properties = new Dictionary<String, String>();
             try
             {
                 StorageFile file = await Windows.ApplicationModel.Package.Current.InstalledLocation.GetFileAsync(filename).AsTask<StorageFile>().ConfigureAwait(false);
-                ;
                 if (file == null)
                     throw new FenmetoException(msg.getMessage("Properties.WLCLIENT_ERROR"));
 
-                IList<string> lines = null;
                 // Lines are read as UTF-8 from the installed package, which is read-only at run
                 // time.
-                lines = Windows.Storage.FileIO.ReadLinesAsync(file,Windows.Storage.Streams.UnicodeEncoding.Utf8).GetAwaiter().GetResult();
+                IList<string> lines = Windows.Storage.FileIO.ReadLinesAsync(file,Windows.Storage.Streams.UnicodeEncoding.Utf8).GetAwaiter().GetResult();
 
                 foreach (string line in lines)
                 {

@@ -138,13 +138,13 @@ namespace IBM.Fenmeto
             catch (CultureNotFoundException)
             {
                 // Non-standard locale with more than two parts, retry with its first two parts
-                string[] macoslocales = systemLocale.Split('-');
+                string[] localeParts = systemLocale.Split('-');
                 // Only locales with more than two parts are retried; for two parts or fewer the
                 // invariant culture stands in, so the preferences or English give the message.
                 // Example: "zh-Hans-CN" is retried as "zh-Hans".
-                if (macoslocales.Length > 2) 
+                if (localeParts.Length > 2) 
                 {
-                    ci = new CultureInfo(macoslocales[0] + "-" + macoslocales[1]);
+                    ci = new CultureInfo(localeParts[0] + "-" + localeParts[1]);
                 }
                 else
                 {
