@@ -105,7 +105,7 @@ namespace IBM.Fenmeto
                 string cookie = WLClient.getInstance().getCookies();
 
                if(cookie!=null)
-                 request.Headers[WLConsts.COOKIE] = WLClient.getInstance().getCookies();
+                 request.Headers[WLConsts.COOKIE] = cookie;
 
 
                 if (requestMethod.ToUpper().CompareTo(WLConsts.POST) == 0)

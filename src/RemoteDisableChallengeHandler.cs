@@ -176,17 +176,17 @@ namespace IBM.Fenmeto
             downloadURL = downloadUrl;
             UICommand upgradeCommand = new UICommand(msg.getGlobalizedMessage(UPGRADE_ID), new UICommandInvokedHandler(Upgrade_Handler));
             UICommand closeCommand = new UICommand(msg.getGlobalizedMessage(CLOSE_ID), new UICommandInvokedHandler(Close_Handler), 0);
-            uint iteration = 0;
+            uint commandCount = 0;
             if (upgrade)
             {
                 md.Commands.Add(upgradeCommand);
-                iteration++;
+                commandCount++;
             }
             if (close)
             {
                 // The cancel index is the close command's position: 1 when the upgrade command was
                 // added first, otherwise 0, so Escape maps to Close either way.
-                md.CancelCommandIndex = iteration;
+                md.CancelCommandIndex = commandCount;
                 md.Commands.Add(closeCommand);
             }
         }

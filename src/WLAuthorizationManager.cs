@@ -180,8 +180,7 @@ namespace IBM.Fenmeto
             {
                 // Enum.Parse throws if the stored text is not a policy name. With no stored value,
                 // the policy defaults to ALWAYS.
-                WLAuthorizationPersistencePolicy policyVal = (WLAuthorizationPersistencePolicy)Enum.Parse(typeof(WLAuthorizationPersistencePolicy), policy);
-                persistencePolicy = policyVal;
+                persistencePolicy = (WLAuthorizationPersistencePolicy)Enum.Parse(typeof(WLAuthorizationPersistencePolicy), policy);
             }
             else
             {
@@ -365,14 +364,11 @@ namespace IBM.Fenmeto
 
         internal string getSignedClientId()
         {
-            string signedClientId = null;
-
             try
             {
                 JObject issuerAndSubject = new JObject();
                 issuerAndSubject.Add(JSON_CLIENT_ID_KEY, getClientId());
-                signedClientId = WLOAuthBaseCertManager.getInstance().signCsr(issuerAndSubject);
-                return signedClientId;
+                return WLOAuthBaseCertManager.getInstance().signCsr(issuerAndSubject);
             }
             catch (Exception e)
             {
@@ -687,8 +683,8 @@ namespace IBM.Fenmeto
                 this.shouldCallRegistrationAfterUnknownClientError = false;
                 WLUtils.LOG("Client instance registration information is incorrect, attempting to re-register client instance.");
                 this.clearRegistration();
-                OnFailureAuthorizationRequest inst = new OnFailureAuthorizationRequest(this, scope);
-                invokeInstanceRegistrationRequest(inst);
+                OnFailureAuthorizationRequest registrationListener = new OnFailureAuthorizationRequest(this, scope);
+                invokeInstanceRegistrationRequest(registrationListener);
             }
             else
             {
@@ -842,9 +838,8 @@ namespace IBM.Fenmeto
             // scope whose words all appear in the granted scope is satisfied by one token, so its
             // listeners succeed together.
             List<string> keys = new List<string>(authorizationQueue.Keys);
-            foreach (string key in keys)
+            foreach (string currentScope in keys)
             {
-                string currentScope = key;
                 if (isContainedScope(currentScope, scope))
                 
                 {
@@ -854,7 +849,7 @@ namespace IBM.Fenmeto
                     {
                         lsn.onSuccess(response);
                     }
-                    authorizationQueue.Remove(key);
+                    authorizationQueue.Remove(currentScope);
                 }
             }
             invokeNextAuthorizationRequest();
@@ -864,9 +859,8 @@ namespace IBM.Fenmeto
         {
             
             List<string> keys = new List<string>(authorizationQueue.Keys);
-            foreach (string key in keys)
+            foreach (string currentScope in keys)
             {
-                string currentScope = key;
                 if (scopesEqual(currentScope, scope))
                 {
                     
@@ -876,7 +870,7 @@ namespace IBM.Fenmeto
                         listener.onFailure(response);
                     }
                     
-                    authorizationQueue.Remove(key);
+                    authorizationQueue.Remove(currentScope);
                 }
             }
             this.invokeNextAuthorizationRequest();
@@ -904,16 +898,16 @@ namespace IBM.Fenmeto
             return WLConfig.getWLConfig().readWLPref(CLIENT_ID_OAUTH_LABEL);
         }
 
-        private void sendRequest(string path, Dictionary<string, object> prms, Dictionary<string, string> headers, string method, WLResponseListener responseListener)
+        private void sendRequest(string path, Dictionary<string, object> parameters, Dictionary<string, string> headers, string method, WLResponseListener responseListener)
         {
             // All paths sit under "authorization/v1/". Parameter values are turned into text with
             // ToString, so a null value throws.
-            string oauth = "authorization/v1/" + path;
+            string oauthPath = "authorization/v1/" + path;
             WLRequestOptions options = new WLRequestOptions();
 
-            foreach (KeyValuePair<string, object> prm in prms)
+            foreach (KeyValuePair<string, object> parameter in parameters)
             {
-                options.addParameter(prm.Key, prm.Value.ToString());
+                options.addParameter(parameter.Key, parameter.Value.ToString());
             }
 
             if (headers != null)
@@ -926,21 +920,21 @@ namespace IBM.Fenmeto
 
             options.setResponseListener(responseListener);
 
-            IBM.Fenmeto.WLRequestListener l = new RequestListener(responseListener);
+            WLRequestListener requestListener = new RequestListener(responseListener);
 
             WLRequest request;
             // Before a client id exists, requests go through the instance-registration request
             // type instead of a normal WLRequest.
             if (getClientId() != null)
             {
-                request = new WLRequest(l, options, WLConfig.getWLConfig(), true);
+                request = new WLRequest(requestListener, options, WLConfig.getWLConfig(), true);
             }
             else
             {
-                request = new WLClientInstanceRegistrationRequest(l, options, WLConfig.getWLConfig());
+                request = new WLClientInstanceRegistrationRequest(requestListener, options, WLConfig.getWLConfig());
             }
 
-            request.makeRequest(oauth, true);
+            request.makeRequest(oauthPath, true);
         }
 
         private JObject getIdTokenJSON()
@@ -1087,7 +1081,7 @@ namespace IBM.Fenmeto
             string clientId = getClientId();
             if (clientId != null)
             {
-                request.Headers[WLAuthorizationManager.CLIENT_ID_HEADER] = getClientId();
+                request.Headers[WLAuthorizationManager.CLIENT_ID_HEADER] = clientId;
                 request.Headers[WLAuthorizationManager.SIGNED_CLIENT_ID_HEADER] = getSignedClientId();
             }
             // AllKeys.ToString() gives the array type name, not the header names, so this test
@@ -1150,12 +1144,12 @@ namespace IBM.Fenmeto
         public class RegistrationResponseListener : WLResponseListener
         {
             
-            WLAuthorizationManager mgr_Parent;
-            WLResponseListener lstnr;
+            WLAuthorizationManager parent;
+            WLResponseListener listener;
             public RegistrationResponseListener(WLAuthorizationManager parent, WLResponseListener listener)
             {
-                mgr_Parent = parent;
-                lstnr = listener;
+                this.parent = parent;
+                this.listener = listener;
             }
 
             public void onSuccess(WLResponse response)
@@ -1167,7 +1161,7 @@ namespace IBM.Fenmeto
                     // loop that follows finds no listeners.
                     try
                     {
-                        mgr_Parent.onRegistrationSuccess(response);
+                        parent.onRegistrationSuccess(response);
                     }
                     catch (Exception e)
                     {
@@ -1187,7 +1181,7 @@ namespace IBM.Fenmeto
                 // registration listeners.
                 // The queue is taken under its lock, so a listener that asks for a registration
                 // again while these fail is queued for its own answer.
-                mgr_Parent.onRegistrationFailure(response);
+                parent.onRegistrationFailure(response);
                 List<WLResponseListener> queued;
                 lock (registrationQueue)
                 {
@@ -1229,43 +1223,43 @@ namespace IBM.Fenmeto
 
         private class RequestListener : WLRequestListener
         {
-            private WLResponseListener resLisner;
+            private WLResponseListener responseListener;
             public RequestListener(WLResponseListener responseListener)
             {
-                this.resLisner = responseListener;
+                this.responseListener = responseListener;
             }
 
             public void onSuccess(WLResponse response)
             {
-                this.resLisner.onSuccess(response);
+                this.responseListener.onSuccess(response);
             }
 
             public void onFailure(WLFailResponse response)
             {
-                this.resLisner.onFailure(response);
+                this.responseListener.onFailure(response);
             }
         }
 
         private class ListenerInvokeTokenGrantCode : WLResponseListener
         {
-            private WLResponseListener lstnr;
-            private WLAuthorizationManager mgr_Parent;
+            private WLResponseListener listener;
+            private WLAuthorizationManager parent;
             public ListenerInvokeTokenGrantCode(WLAuthorizationManager parent, WLResponseListener listener)
             {
-                lstnr = listener; 
-                mgr_Parent = parent;
+                this.listener = listener; 
+                this.parent = parent;
             }
 
             public void onSuccess(WLResponse response)
             {
                 // Stores the tokens and releases the queue before the caller's own listener runs.
-                mgr_Parent.onTokenSuccess(response);
-                lstnr.onSuccess(response);
+                parent.onTokenSuccess(response);
+                listener.onSuccess(response);
             }
 
             public void onFailure(WLFailResponse response)
             {
-                this.lstnr.onFailure(response);
+                this.listener.onFailure(response);
             }
         }
     }
