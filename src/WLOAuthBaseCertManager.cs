@@ -7,7 +7,6 @@ using Windows.Security.Cryptography.Core;
 using Windows.Storage.Streams;
 using Windows.Security.Cryptography;
 using Newtonsoft.Json.Linq;
-using System.Text;
 
 namespace IBM.Fenmeto
 {
@@ -116,13 +115,12 @@ namespace IBM.Fenmeto
         protected IBuffer signCsrData(String csrJSONData, IBuffer privateKey)
         {
             var message = CryptographicBuffer.ConvertStringToBinary(csrJSONData, BinaryStringEncoding.Utf8);
-            AsymmetricKeyAlgorithmProvider asymetricProvider = AsymmetricKeyAlgorithmProvider
+            AsymmetricKeyAlgorithmProvider asymmetricProvider = AsymmetricKeyAlgorithmProvider
                     .OpenAlgorithm(AsymmetricAlgorithmNames.RsaSignPkcs1Sha256);
             // Export and ImportKeyPair both use their default private key blob format, so a key
             // stored by generateKeyPair imports unchanged.
-            CryptographicKey rsaPrivateKey = asymetricProvider.ImportKeyPair(privateKey);
-            IBuffer signature = CryptographicEngine.Sign(rsaPrivateKey, message);
-            return signature;
+            CryptographicKey rsaPrivateKey = asymmetricProvider.ImportKeyPair(privateKey);
+            return CryptographicEngine.Sign(rsaPrivateKey, message);
         }
 
         /**
@@ -161,8 +159,7 @@ namespace IBM.Fenmeto
         protected IBuffer getPrivateKey()
         {
             String privateKey = getFromAppSetting(PRIVATE_KEY);
-            var key = CryptographicBuffer.DecodeFromBase64String(privateKey);
-            return key;
+            return CryptographicBuffer.DecodeFromBase64String(privateKey);
         }
 
         /**
@@ -172,8 +169,7 @@ namespace IBM.Fenmeto
         protected IBuffer getPublicKey()
         {
             String publicKey = getFromAppSetting(PUBLIC_KEY);
-            var key = CryptographicBuffer.DecodeFromBase64String(publicKey);
-            return key;
+            return CryptographicBuffer.DecodeFromBase64String(publicKey);
         }
 
         /**

@@ -97,8 +97,7 @@ namespace IBM.Fenmeto
 
             try
             {
-                JObject jsonObj = JObject.Parse(jsonStr);
-                return jsonObj;
+                return JObject.Parse(jsonStr);
             }
             catch (Exception e)
             {
@@ -118,9 +117,7 @@ namespace IBM.Fenmeto
                 // buffer.
                 CryptographicBuffer.CopyToByteArray(buffer, out bytes);
 
-                JObject modulusAndExponent = internalGetModulusAndExponent(bytes);
-
-                return modulusAndExponent;
+                return internalGetModulusAndExponent(bytes);
             }
             catch (Exception)
             {
