@@ -199,8 +199,8 @@ namespace IBM.Fenmeto
                 if (!cookies.Equals(""))
                     postRequest.Headers[WLConsts.COOKIE] = cookies;
                 // AddClientIdHeadersListener sets the client-id headers first and only then calls
-                // OpenRequestStreamListener, which opens the request stream. Headers cannot be changed once the stream is
-                // open, so this order must be kept.
+                // OpenRequestStreamListener, which opens the request stream. Headers cannot be
+                // changed once the stream is open, so this order must be kept.
                 OpenRequestStreamListener openRequestStreamListener = new OpenRequestStreamListener(this, postRequest);
                 addClientInstanceHeader(postRequest, openRequestStreamListener);
             }
