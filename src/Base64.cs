@@ -21,5 +21,19 @@ namespace IBM.Fenmeto
             result = result.Replace('+', '-').Replace('/', '_');
             return result;
         }
+
+        /// <summary>
+        /// Turns base64url text back into standard Base64 and pads it with '=' to a multiple of
+        /// four characters, so "-_8" becomes "+/8=".
+        /// </summary>
+        public static string fromUrlSafe(string input)
+        {
+            string result = input.Replace('-', '+').Replace('_', '/');
+            while (result.Length % 4 != 0)
+            {
+                result += "=";
+            }
+            return result;
+        }
     }
 }

@@ -732,11 +732,7 @@ namespace IBM.Fenmeto
                 {
                     // DecodeFromBase64String expects standard, padded base64, so a base64url part
                     // is turned back and padded first.
-                    string payloadBase64 = jwtParts[1].Replace('-', '+').Replace('_', '/');
-                    while (payloadBase64.Length % 4 != 0)
-                    {
-                        payloadBase64 = payloadBase64 + "=";
-                    }
+                    string payloadBase64 = Base64.fromUrlSafe(jwtParts[1]);
                     IBuffer unprotectedBytes = CryptographicBuffer.DecodeFromBase64String(payloadBase64);
                     string payloadText = CryptographicBuffer.ConvertBinaryToString(BinaryStringEncoding.Utf8, unprotectedBytes);
                     JObject payload = JObject.Parse(payloadText);
@@ -947,17 +943,8 @@ namespace IBM.Fenmeto
                     // Splits on both '\\' and '.', because the string is turned into a character
                     // array of separators.
                     string[] jwtParts = idToken.Split("\\.".ToCharArray());
-                    // The payload is base64url: '-' and '_' stand for '+' and '/'.
-                    jwtParts[1] = jwtParts[1].Replace('-', '+').Replace('_', '/');
-                    // Pads the base64url payload with '=' until its bit count is a multiple of 8;
-                    // a 10-character part (60 bits) becomes 12 characters (72 bits). The loop only
-                    // ends when the length is even, so the lengths it can finish on are fixed by
-                    // that arithmetic.
-                    while ((((jwtParts[1].Length * 6) % 8) != 0))
-                    {
-                        jwtParts[1] = jwtParts[1] + "=";
-                    }
-                    byte[] decoded = Convert.FromBase64String(jwtParts[1]);
+                    // The payload is base64url, turned back into padded standard Base64.
+                    byte[] decoded = Convert.FromBase64String(Base64.fromUrlSafe(jwtParts[1]));
                     string idtoken = System.Text.Encoding.UTF8.GetString(decoded, 0, decoded.Length);
                     json = JObject.Parse(idtoken);
                 }
